@@ -1,0 +1,85 @@
+#nullable disable
+using System;
+using System.Collections.Generic;
+using System.Drawing.Imaging;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Numerics;
+using System.Security.Cryptography;
+using System.Text.Json;
+using DetourDance;
+using DetourDance.Lidar3D;
+using FundamentalLib;
+using FundamentalLib.API;
+using FundamentalLib.X3D;
+using FundamentalLib.X3D.Control;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace DetourLite
+{
+    internal static partial class Lidar3DReplayTool
+    {
+        private sealed class MapWorkload
+        {
+            public Dictionary<int, (Vector3 Sum, int Count)> mapVoxels;
+            public int mapMaxVoxels;
+            public Vector3[] sampled;
+        }
+
+        internal static List<Lidar3DReplayTool.TopDownDensityPoint> BuildTopDownWindowDensityMap(IReadOnlyList<PoseRecord> windowPoses, float? groundZ)
+        {
+            const float cellSize = 0.25f;
+            const int maxCells = 120000;
+            var grid = new Dictionary<long, (Vector2 Sum, int Count, float MaxElevation, float RecentWeight)>();
+
+            for (int poseIndex = 0; poseIndex < windowPoses.Count; poseIndex++)
+            {
+                PoseRecord pose = windowPoses[poseIndex];
+                Vector3[] points = pose.LidarPointsMap;
+                if (points is null || points.Length == 0)
+                    continue;
+
+                // Weight ramps from 0 at the window's first pose to 1 at 20 timestamp units later,
+                // e.g. 10 later gives 0.5.
+                float poseWeight = Math.Clamp((pose.Timestamp - windowPoses[0].Timestamp) / 20.0f, 0, 1);
+                for (int i = 0; i < points.Length; i++)
+                {
+                    Vector3 point = points[i];
+                    if (!IsFiniteVector(point))
+                        continue;
+                    float elevation = groundZ is { } ground ? point.Z - ground : point.Z;
+                    if (elevation < 0)
+                        continue;
+
+                    // Floor, not truncation, so -0.1 m lands in cell -1 rather than sharing cell
+                    // 0.
+                    int ix = (int)MathF.Floor(point.X / cellSize);
+                    int iy = (int)MathF.Floor(point.Y / cellSize);
+                    // ix fills the high 32 bits; casting iy to uint keeps a negative iy from
+                    // sign-extending over ix.
+                    var cellKey = ((long)ix << 32) | (uint)iy;
+                    Vector2 xy = new(point.X, point.Y);
+                    if (grid.TryGetValue(cellKey, out var cell))
+                        grid[cellKey] = (cell.Sum + xy, cell.Count + 1, MathF.Max(cell.MaxElevation, elevation), MathF.Max(cell.RecentWeight, poseWeight));
+                    else if (grid.Count < maxCells)
+                        grid[cellKey] = (xy, 1, elevation, poseWeight);
+                }
+            }
+
+            // Mixing the folded key gives an evenly spread order; the raw key breaks hash ties so
+            // the order is stable.
+            return grid.OrderBy(kv => MixKey((int)(kv.Key ^ (kv.Key >> 32))))
+                .ThenBy(kv => kv.Key)
+                .Select(kv => kv.Value)
+                .Where(v => v.Count > 0)
+                .Select(v => new TopDownDensityPoint(
+                    v.Sum / v.Count,
+                    v.Count,
+                    v.MaxElevation,
+                    v.RecentWeight))
+                .ToList();
+        }
+    }
+}
