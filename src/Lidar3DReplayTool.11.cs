@@ -15,7 +15,6 @@ namespace DetourLite;
 
 internal static partial class Lidar3DReplayTool
 {
-    private const float ZSpanCellMeters = 0.2f;
     /// <summary>
     /// Checks a candidate world pose against the previous pose and previous world step. On true,
     /// smoothedPose is the previous translation plus a capped or damped step; on false it equals

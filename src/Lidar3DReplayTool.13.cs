@@ -16,10 +16,6 @@ namespace DetourLite;
 
 internal static partial class Lidar3DReplayTool
 {
-    /// <summary>
-    /// Point cap for each cloud written to the 3D visualisation.
-    /// </summary>
-    private const int Export3DComponentPoints = 12000;
     private static Vector3 MeanPoint(Vector3[] points)
     {
         if (points == null || points.Length == 0) return Vector3.Zero;

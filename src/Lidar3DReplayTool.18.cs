@@ -717,37 +717,5 @@ namespace DetourLite
         /// length and order.
         /// </summary>
         private static readonly string[] SemanticLabelNames = ["unknown", "noise", "dynamic", "movable", "static_ref", "ground", "horizontal", "vertical"];
-
-        private static void MergeYaw(double yaw, ref FineYawGridResult result)
-        {
-            yaw = NormalizeDegrees(yaw);
-            // The first yaw within 0.25 degrees of a new one wins, so call order decides which of
-            // several near-equal yaws stays.
-            if (result.yaws.Any(existing => Math.Abs(NormalizeDegrees(existing - yaw)) < 0.25)) return;
-            result.yaws.Add(yaw);
-        }
-
-        private static void TrimMapCells(ref MapAccumulator map)
-        {
-            // Once the limit is passed, half the limit is kept. The next trim can then only happen
-            // after 1.5 million more cells are added. Every cell is sorted on each trim.
-            if (map.cells.Count <= 3_000_000) return;
-            var keep = map.cells
-                .OrderBy(kv =>
-                {
-                    unchecked
-                    {
-                        // Folds the 64-bit key to 32 bits by XOR-ing the high half into the low
-                        // half. unchecked lets the narrowing cast truncate instead of throwing.
-                        // Ordering by MixKey of this value keeps a subset spread over keys that is
-                        // the same on every run, rather than one picked by position or content.
-                        return MixKey((int)(kv.Key ^ (kv.Key >> 32)));
-                    }
-                })
-                .Take(1_500_000)
-                .ToArray();
-            map.cells.Clear();
-            foreach (var kv in keep) map.cells[kv.Key] = kv.Value;
-        }
     }
 }

@@ -15,7 +15,6 @@ using static DetourDance.Lidar3DSLAM.Lidar3DOdometry;
 
 namespace DetourLite {
     internal static partial class Lidar3DReplayTool {
-        private const float ZSpanCellMeters = 0.2f;
 
         public static void RunScanRegYawProbe(string[] args) {
             Console.WriteLine("scanreg-yaw-probe: version 1.16.13-fanrestore");

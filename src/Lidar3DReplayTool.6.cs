@@ -122,7 +122,6 @@ internal static partial class Lidar3DReplayTool
             bitmap.Save(filename, System.Drawing.Imaging.ImageFormat.Png);
         }
     }
-    private static bool replayPluginsLoaded;
 
     private static void LoadReplayPlugins()
     {

@@ -8,12 +8,10 @@ namespace DetourLite
     internal static partial class Lidar3DReplayTool
     {
         private const string ToolVersion = "1.16.13-fanrestore";
-        private const int Export3DComponentPoints = 12000;
         /// <summary>
         /// Starts false, so replay plug-ins count as unloaded until they are loaded.
         /// </summary>
         private static bool replayPluginsLoaded = false;
-        private const float ZSpanCellMeters = 0.2f;
         private const float ZSpanBlackMeters = 5f;
     }
 }

@@ -1,0 +1,8 @@
+using DetourCore.Debug;
+
+namespace DetourLite
+{
+    public class RemotePainter : MapPainter
+    {
+    }
+}

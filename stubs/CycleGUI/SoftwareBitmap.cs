@@ -1,0 +1,4 @@
+namespace CycleGUI
+{
+    public class SoftwareBitmap { }
+}

@@ -1,0 +1,10 @@
+namespace DetourDance { internal class NsPlaceholder_DetourDance { } }
+namespace DetourDance.CeilingSLAM { internal class NsPlaceholder_DetourDance_CeilingSLAM { } }
+namespace DetourDance.Lidar3D { internal class NsPlaceholder_DetourDance_Lidar3D { } }
+namespace DetourDance.Lidar3DLocalization { internal class NsPlaceholder_DetourDance_Lidar3DLocalization { } }
+namespace DetourDance.Lidar3DSLAM { internal class NsPlaceholder_DetourDance_Lidar3DSLAM { } }
+namespace DetourDance.Lidar3DSLAM.OdometryAlgorithm { internal class NsPlaceholder_DetourDance_Lidar3DSLAM_OdometryAlgorithm { } }
+namespace DetourDance.Lidar3DSLAM.RealtimeLidar3D { internal class NsPlaceholder_DetourDance_Lidar3DSLAM_RealtimeLidar3D { } }
+namespace DetourDance.Lidar3DSimulation { internal class NsPlaceholder_DetourDance_Lidar3DSimulation { } }
+namespace DetourDance.Odometry { internal class NsPlaceholder_DetourDance_Odometry { } }
+namespace DetourDance.ProcessableLidar3D { internal class NsPlaceholder_DetourDance_ProcessableLidar3D { } }

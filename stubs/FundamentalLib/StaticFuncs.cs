@@ -1,0 +1,4 @@
+namespace FundamentalLib
+{
+    public static class StaticFuncs { }
+}
