@@ -567,7 +567,7 @@ internal static partial class Lidar3DReplayTool
 
         // The point cap follows the scan size, clamped to 1600–3600.
         var maxLocalmapPoints = Math.Min(3600, Math.Max(1600, points.Length));
-        var localQueryer = new BenchmarkPointQueryer(localmap, maxLocalmapPoints, 420f, enableParallel: false, liteMode: false);
+        var localQueryer = new BenchmarkPointQueryer(localmap, maxLocalmapPoints, 420f, false, false);
         var sample = Math.Min(1100, Math.Max(320, points.Length / 2));
         var zeroYawStep = QT_Transform.Create(Quaternion.Identity, step.T);
         zeroYawStep.computeMat();

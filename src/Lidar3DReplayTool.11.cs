@@ -697,8 +697,8 @@ internal static partial class Lidar3DReplayTool
             sampled,
             sampledTypes,
             predicted,
-            iterations: 5,
-            passes: 2,
+            iteration: 5,
+            minMatchesPerType: 2,
             metricScoring: false);
         localQt = local.qt;
         // The sub-degree lock compares against predicted and must run before the rotation is

@@ -416,7 +416,7 @@ namespace DetourLite
             return xyz;
         }
 
-        private static Vector3[] Downsample(Vector3[] points, float voxel, int maxPoints, float maxRange)
+        private static Vector3[] Downsample(Vector3[] points, float voxel, int maxPoints, float maxRange = 200000f)
         {
             var cells = new Dictionary<int, (Vector3 sum, int count)>(Math.Min(points.Length, maxPoints * 2));
             foreach (var p in points)

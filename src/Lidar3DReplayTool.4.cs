@@ -120,7 +120,7 @@ namespace DetourLite
                     // Standalone scan registration runs from QT_Transform.Zero on a CPU queryer,
                     // independent of the coarse result. This lets its translation and rotation be
                     // judged on their own.
-                    var q = new BenchmarkPointQueryer(previousCloud, options.MaxPoints, 450, useGpu: false);
+                    var q = new BenchmarkPointQueryer(previousCloud, options.MaxPoints, 450, enableGpu: false);
                     var scan = Downsample(currentCloud, 350, options.MaxPoints, 200000);
                     // Every point gets type 1, so minMatchesPerType applies to that single type.
                     var types = Enumerable.Repeat(1, scan.Length).ToArray();
@@ -147,7 +147,7 @@ namespace DetourLite
                     RunSemanticResidualSmoke(previousCloud, currentCloud, cand.qt, options, result, semanticResidualTimes);
                 if (options.FineMonotonicSmoke && cand.success)
                 {
-                    var q = new BenchmarkPointQueryer(previousCloud, options.MaxPoints, 450, useGpu: false);
+                    var q = new BenchmarkPointQueryer(previousCloud, options.MaxPoints, 450, enableGpu: false);
                     var scan = Downsample(currentCloud, 350, options.MaxPoints, 200000);
                     var types = Enumerable.Repeat(1, scan.Length).ToArray();
                     // These options are used only to score alignments. Both the coarse and the
@@ -194,7 +194,7 @@ namespace DetourLite
             result.ScanPreprocessAvgMs = preprocessTimes.Count == 0 ? 0 : preprocessTimes.Average();
             result.ScanPreprocessP95Ms = Percentile(preprocessTimes, 0.95);
             result.ScanLoadSamples = loadTimes.Count;
-            result.ScanLoadSlow = loadTimes.Count(ms => ms > options.ScanLoadLatencyThresholdMs);
+            result.ScanLoadSlow = loadTimes.Count(ms => ms > options.LatencyThresholdMs);
             result.ScanLoadAvgMs = loadTimes.Count == 0 ? 0 : loadTimes.Average();
             result.ScanLoadP95Ms = Percentile(loadTimes, 0.95);
             result.Projection2DPreprocessAvgMs = projectionPreprocessTimes.Count == 0 ? 0 : projectionPreprocessTimes.Average();
@@ -367,7 +367,7 @@ namespace DetourLite
                     // registration has a known nonzero answer to converge toward.
                     scan[i] = p + new Vector3(12, -7, 3);
                 }
-                var q = new BenchmarkPointQueryer(previous, maxPoints, 450, useGpu: true);
+                var q = new BenchmarkPointQueryer(previous, maxPoints, 450, enableGpu: true);
                 var types = Enumerable.Repeat(1, scan.Length).ToArray();
                 // Four iterations and at least two matches per type, with all points typed 1.
                 Lidar3DOdometry.RegisterScan(q, scan, types, QT_Transform.Zero, 4, 2);

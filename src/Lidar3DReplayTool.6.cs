@@ -47,7 +47,7 @@ internal static partial class Lidar3DReplayTool
             using var font = new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, 13, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Pixel);
             using var shadow = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(240, 20, 24, 30));
             g.DrawString(title, font, shadow, 12, 10);
-            var brushes = SemanticLabelColors.Select(c => new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(235, c.R, c.G, c.B))).ToArray();
+            var brushes = SemanticLabelColors.Select(c => new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(235, c.r, c.g, c.b))).ToArray();
             try
             {
                 for (int i = 0; i < xyzMm.Length; i++)

@@ -78,7 +78,7 @@ internal static partial class Lidar3DReplayTool
         var fastWatch = Stopwatch.StartNew();
         // Registration is capped at 2000 query points whatever options.MaxPoints allows.
         var queryMax = Math.Min(options.MaxPoints, 2000);
-        var queryer = new BenchmarkPointQueryer(previous, queryMax, 450f, exactLocal: false, minBuckets: false);
+        var queryer = new BenchmarkPointQueryer(previous, queryMax, 450f, false, false);
         var sampledCurrent = Downsample(current, 350f, queryMax);
         var types = Enumerable.Repeat(1, sampledCurrent.Length).ToArray();
         var fastScanReg = Lidar3DOdometry.RegisterScan(queryer, sampledCurrent, types, predicted, 3, 2, false);
@@ -395,7 +395,7 @@ internal static partial class Lidar3DReplayTool
         var localTypes = types != null && types.Length == sampledLocal.Length
             ? types
             : Enumerable.Repeat(1, sampledLocal.Length).ToArray();
-        var localmapQueryer = new BenchmarkPointQueryer(recentLocalmap, Math.Max(localQueryMax, 3200), 420f, exactLocal: false, minBuckets: false);
+        var localmapQueryer = new BenchmarkPointQueryer(recentLocalmap, Math.Max(localQueryMax, 3200), 420f, false, false);
         // Half the sampled points, clamped to 360..1200. With 900 points that is 450.
         var minCorr = Math.Min(1200, Math.Max(360, sampledLocal.Length / 2));
         if (!Lidar3DOdometry.TryEvaluateScanRegPoseScore(localmapQueryer, sampledLocal, localTypes, scanStep, minCorr, out var scanPoseLocal))

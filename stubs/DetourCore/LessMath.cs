@@ -30,6 +30,16 @@ namespace DetourCore
             public float w;
         }
 
+        // Roll (X), pitch (Y) and yaw (Z) in radians, for the Z-Y-X rotation order.
+        public static Vector3 EulerFromQ(Quaternion q)
+        {
+            q = Quaternion.Normalize(q);
+            var roll = MathF.Atan2(2 * (q.W * q.X + q.Y * q.Z), 1 - 2 * (q.X * q.X + q.Y * q.Y));
+            var pitch = MathF.Asin(Math.Clamp(2 * (q.W * q.Y - q.Z * q.X), -1f, 1f));
+            var yaw = MathF.Atan2(2 * (q.W * q.Z + q.X * q.Y), 1 - 2 * (q.Y * q.Y + q.Z * q.Z));
+            return new Vector3(roll, pitch, yaw);
+        }
+
         // Spatial hash of an integer cell.
         public static int toId(int x, int y, int z) => unchecked(x * 73856093 ^ y * 19349663 ^ z * 83492791);
 

@@ -1,3 +1,6 @@
+// Stand-in for DetourDance's 3D lidar odometry, written for this project from its callers: scan
+// registration of a point set onto a map that a Queryer3D answers, and the GPU hooks, which report
+// that no device is here so that callers take their CPU path.
 using System.Numerics;
 using DetourCore;
 using DetourCore.Algorithms;
@@ -6,8 +9,25 @@ namespace DetourDance.Lidar3DSLAM
 {
     public class Lidar3DOdometry
     {
-        public class ICP3DResult { }
-        public struct ScanRegPoseEvaluation { }
+        public class ICP3DResult
+        {
+            public QT_Transform qt = QT_Transform.Zero;
+            public float score;
+            public float rmse;
+            public int correspondenceCount;
+            public float yawObservability;
+            public float yawInformation;
+            public bool yawDegenerate;
+        }
+
+        public struct ScanRegPoseEvaluation
+        {
+            public bool success;
+            public float score;
+            public float rmse;
+            public int correspondenceCount;
+        }
+
         public class Queryer3D
         {
             public struct NDRet
@@ -26,13 +46,158 @@ namespace DetourDance.Lidar3DSLAM
 
             public virtual NDRet NN(Vector3 v3, int type) => new NDRet { idx = -1 };
         }
+
+        // Probe switches. They change the stopping rule of RegisterScan.
+        public static bool ScanRegProbeDisableStagnationRevert;
+        public static bool ScanRegProbeRelaxedAccept;
+        public static bool ScanRegProbeLegacyStop;
+        public static bool ScanRegShallowExploration;
+        public static int ScanRegProbeLastIters;
+        // Why the last RegisterScan stopped: 0 ran all iterations, 1 converged, 2 a step that made
+        // the fit worse was reverted, 3 too few correspondences, 4 the legacy small-step stop.
+        public static int ScanRegProbeLastBreakReason;
+
+        // GPU correspondence counters; with no device every GPU request falls back to the CPU.
+        public static int gpu_coor_used;
+        public static int gpu_coor_fallback;
+        public static int gpu_mixed_scanreg_used;
+        public static bool EnableExperimentalMixedGpuScanReg;
+
+        public static bool PrepareScanRegGpu(Queryer3D queryer, int maxPoints) => false;
+
+        private struct Fit
+        {
+            public int matched;
+            public int tested;
+            public double sumSq;
+            public double sumW;
+            public double yawInfo;
+            public double yawLever;
+            public float Score => tested == 0 ? 0 : matched / (float)tested;
+            public float Rmse => sumW <= 0 ? float.MaxValue : (float)Math.Sqrt(sumSq / sumW);
+        }
+
+        // One round of correspondences at pose qt; pairs are collected when src is given.
+        private static Fit Correspond(Queryer3D queryer, Vector3[] points, int[] types, QT_Transform qt, int maxPoints,
+            List<Vector3> src, List<Vector3> dst, List<float> w, int[] perType)
+        {
+            qt.computeMat();
+            var fit = new Fit();
+            var stride = maxPoints > 0 && points.Length > maxPoints ? points.Length / (double)maxPoints : 1.0;
+            for (var k = 0.0; k < points.Length; k += stride)
+            {
+                var i = (int)k;
+                var q = qt.Transform(points[i]);
+                var type = types != null && i < types.Length ? types[i] : 1;
+                fit.tested++;
+                var r = queryer.NN(q, type);
+                if (r.idx < 0 || !(r.w > 0) || !float.IsFinite(r.proj.X)) continue;
+                fit.matched++;
+                var diff = r.proj - q;
+                fit.sumSq += r.w * diff.LengthSquared();
+                fit.sumW += r.w;
+                // Yaw lever: how much a turn about Z moves this point along its residual.
+                var tangent = new Vector3(-q.Y, q.X, 0);
+                var len = diff.Length();
+                if (len > 1e-3f)
+                    fit.yawInfo += Math.Pow(Vector3.Dot(tangent, diff / len) / 1000.0, 2);
+                fit.yawLever += tangent.LengthSquared() / 1e6;
+                if (perType != null && type >= 0 && type < perType.Length) perType[type]++;
+                src?.Add(q);
+                dst?.Add(r.proj);
+                w?.Add(r.w);
+            }
+            if (queryer.UseGpuCorrespondence)
+            {
+                gpu_coor_fallback++;
+            }
+            return fit;
+        }
+
+        public static ICP3DResult RegisterScan(Queryer3D queryer, Vector3[] points, int[] types, QT_Transform init,
+            int iteration = 8, int minMatchesPerType = 2, bool metricScoring = false)
+        {
+            var qt = init;
+            if (qt.Q == default) qt.Q = Quaternion.Identity;
+            var iterations = ScanRegShallowExploration ? Math.Min(iteration, 3) : iteration;
+            var stopStep = ScanRegProbeLegacyStop ? 2f : 0.2f;
+            var stopDeg = ScanRegProbeLegacyStop ? 0.05f : 0.005f;
+            ScanRegProbeLastBreakReason = 0;
+            ScanRegProbeLastIters = 0;
+            var src = new List<Vector3>();
+            var dst = new List<Vector3>();
+            var w = new List<float>();
+            Fit last = default;
+            for (var it = 0; it < iterations; it++)
+            {
+                src.Clear(); dst.Clear(); w.Clear();
+                var perType = new int[4];
+                last = Correspond(queryer, points, types, qt, 0, src, dst, w, perType);
+                ScanRegProbeLastIters = it + 1;
+                if (src.Count < Math.Max(3, minMatchesPerType))
+                {
+                    ScanRegProbeLastBreakReason = 3;
+                    break;
+                }
+                var step = RigidFit.Solve(src, dst, w);
+                var next = step * qt;
+                if (!ScanRegProbeDisableStagnationRevert)
+                {
+                    var after = Correspond(queryer, points, types, next, 0, null, null, null, null);
+                    var worse = ScanRegProbeRelaxedAccept
+                        ? after.Score < last.Score - 0.05f
+                        : after.Score < last.Score - 0.005f || (after.Score <= last.Score && after.Rmse > last.Rmse * 1.02f);
+                    if (worse)
+                    {
+                        ScanRegProbeLastBreakReason = 2;
+                        break;
+                    }
+                }
+                qt = next;
+                if (step.T.Length() < stopStep && RigidFit.AngleDeg(step.Q) < stopDeg)
+                {
+                    ScanRegProbeLastBreakReason = ScanRegProbeLegacyStop ? 4 : 1;
+                    break;
+                }
+            }
+            qt.computeMat();
+            var final = Correspond(queryer, points, types, qt, 0, null, null, null, null);
+            var observability = final.yawLever <= 0 ? 0 : (float)(final.yawInfo / final.yawLever);
+            return new ICP3DResult
+            {
+                qt = qt,
+                score = final.Score,
+                rmse = final.Rmse,
+                correspondenceCount = final.matched,
+                yawInformation = (float)final.yawInfo,
+                yawObservability = Math.Clamp(observability, 0f, 1f),
+                yawDegenerate = final.matched < 10 || observability < 0.02f,
+            };
+        }
+
+        // Scores the pose as RegisterScan scores its result, over at most maxPoints points, without
+        // moving it. Fails when fewer than a tenth of those points find a correspondence.
+        public static bool TryEvaluateScanRegPoseScore(Queryer3D queryer, Vector3[] points, int[] types, QT_Transform pose,
+            int maxPoints, out ScanRegPoseEvaluation evaluation)
+        {
+            var fit = Correspond(queryer, points ?? Array.Empty<Vector3>(), types, pose, maxPoints, null, null, null, null);
+            evaluation = new ScanRegPoseEvaluation
+            {
+                success = fit.matched > 0 && fit.matched * 10 >= fit.tested,
+                score = fit.Score,
+                rmse = fit.Rmse,
+                correspondenceCount = fit.matched,
+            };
+            return evaluation.success;
+        }
     }
-    public static class CoarsePointCloudRegistration3D
+}
+
+namespace DetourCore
+{
+    // Stand-in for the GPU runtime: no device here, so it never starts.
+    public static class GPU
     {
-        public class Options { }
-        public class Result { }
+        public static bool TryStartILGPU() => false;
     }
-    public enum CloudPointLabel { }
-    public class Lidar3DProjection2DAdapter { }
-    public class AutoPlanarizeResult { }
 }

@@ -1,0 +1,232 @@
+// Part of the stand-in for DetourDance's 3D registration, written for this project from its
+// callers: the weighted rigid fit (Horn's closed form) and the voxel grid that the coarse
+// registration and the scan registration share.
+using System.Numerics;
+using DetourCore.Algorithms;
+
+namespace DetourDance.Lidar3DSLAM
+{
+    internal static class RigidFit
+    {
+        // The rotation and translation that best move src[i] onto dst[i], weighted.
+        public static QT_Transform Solve(IReadOnlyList<Vector3> src, IReadOnlyList<Vector3> dst, IReadOnlyList<float> w)
+        {
+            double sw = 0;
+            var cs = Vector3.Zero;
+            var cd = Vector3.Zero;
+            for (var i = 0; i < src.Count; i++)
+            {
+                sw += w[i];
+                cs += src[i] * w[i];
+                cd += dst[i] * w[i];
+            }
+            if (sw <= 0) return QT_Transform.Zero;
+            cs /= (float)sw;
+            cd /= (float)sw;
+            var s = new double[3, 3];
+            for (var i = 0; i < src.Count; i++)
+            {
+                var a = src[i] - cs;
+                var b = dst[i] - cd;
+                double[] av = { a.X, a.Y, a.Z }, bv = { b.X, b.Y, b.Z };
+                for (var r = 0; r < 3; r++)
+                    for (var c = 0; c < 3; c++)
+                        s[r, c] += w[i] * av[r] * bv[c];
+            }
+            var n = new double[4, 4];
+            n[0, 0] = s[0, 0] + s[1, 1] + s[2, 2];
+            n[0, 1] = n[1, 0] = s[1, 2] - s[2, 1];
+            n[0, 2] = n[2, 0] = s[2, 0] - s[0, 2];
+            n[0, 3] = n[3, 0] = s[0, 1] - s[1, 0];
+            n[1, 1] = s[0, 0] - s[1, 1] - s[2, 2];
+            n[1, 2] = n[2, 1] = s[0, 1] + s[1, 0];
+            n[1, 3] = n[3, 1] = s[2, 0] + s[0, 2];
+            n[2, 2] = -s[0, 0] + s[1, 1] - s[2, 2];
+            n[2, 3] = n[3, 2] = s[1, 2] + s[2, 1];
+            n[3, 3] = -s[0, 0] - s[1, 1] + s[2, 2];
+            var v = LargestEigenvector4(n);
+            var q = Quaternion.Normalize(new Quaternion((float)v[1], (float)v[2], (float)v[3], (float)v[0]));
+            return QT_Transform.Create(q, cd - Vector3.Transform(cs, q));
+        }
+
+        // Jacobi sweeps on a symmetric 4x4 matrix.
+        private static double[] LargestEigenvector4(double[,] a)
+        {
+            var m = (double[,])a.Clone();
+            var v = new double[4, 4];
+            for (var i = 0; i < 4; i++) v[i, i] = 1;
+            for (var sweep = 0; sweep < 50; sweep++)
+            {
+                double off = 0;
+                for (var p = 0; p < 4; p++)
+                    for (var q = p + 1; q < 4; q++)
+                        off += m[p, q] * m[p, q];
+                if (off < 1e-20) break;
+                for (var p = 0; p < 4; p++)
+                    for (var q = p + 1; q < 4; q++)
+                    {
+                        if (Math.Abs(m[p, q]) < 1e-30) continue;
+                        var theta = (m[q, q] - m[p, p]) / (2 * m[p, q]);
+                        var t = Math.Sign(theta) / (Math.Abs(theta) + Math.Sqrt(theta * theta + 1));
+                        if (theta == 0) t = 1;
+                        var c = 1 / Math.Sqrt(t * t + 1);
+                        var sn = t * c;
+                        for (var k = 0; k < 4; k++)
+                        {
+                            var mkp = m[k, p];
+                            var mkq = m[k, q];
+                            m[k, p] = c * mkp - sn * mkq;
+                            m[k, q] = sn * mkp + c * mkq;
+                        }
+                        for (var k = 0; k < 4; k++)
+                        {
+                            var mpk = m[p, k];
+                            var mqk = m[q, k];
+                            m[p, k] = c * mpk - sn * mqk;
+                            m[q, k] = sn * mpk + c * mqk;
+                        }
+                        for (var k = 0; k < 4; k++)
+                        {
+                            var vkp = v[k, p];
+                            var vkq = v[k, q];
+                            v[k, p] = c * vkp - sn * vkq;
+                            v[k, q] = sn * vkp + c * vkq;
+                        }
+                    }
+            }
+            var best = 0;
+            for (var i = 1; i < 4; i++)
+                if (m[i, i] > m[best, best]) best = i;
+            return new[] { v[0, best], v[1, best], v[2, best], v[3, best] };
+        }
+
+        public static float AngleDeg(Quaternion q)
+        {
+            q = Quaternion.Normalize(q);
+            return (float)(2 * Math.Acos(Math.Min(1.0, Math.Abs(q.W))) * 180 / Math.PI);
+        }
+
+        // Mean of the points in each occupied cell, evenly thinned to maxPoints.
+        public static Vector3[] VoxelDownsample(Vector3[] points, float voxel, int maxPoints)
+        {
+            var cells = new Dictionary<(int, int, int), (Vector3 sum, int n)>();
+            foreach (var p in points)
+            {
+                if (!float.IsFinite(p.X) || !float.IsFinite(p.Y) || !float.IsFinite(p.Z)) continue;
+                var k = ((int)MathF.Floor(p.X / voxel), (int)MathF.Floor(p.Y / voxel), (int)MathF.Floor(p.Z / voxel));
+                cells.TryGetValue(k, out var c);
+                cells[k] = (c.sum + p, c.n + 1);
+            }
+            var all = cells.Values.Select(c => c.sum / c.n).ToArray();
+            if (maxPoints <= 0 || all.Length <= maxPoints) return all;
+            var stride = (double)all.Length / maxPoints;
+            return Enumerable.Range(0, maxPoints).Select(i => all[(int)(i * stride)]).ToArray();
+        }
+    }
+
+    // Points hashed into cubic cells, for nearest-neighbour and radius queries.
+    internal sealed class PointGrid
+    {
+        private readonly float cell;
+        private readonly Dictionary<(int, int, int), List<int>> cells = new();
+        public readonly Vector3[] Points;
+
+        public PointGrid(Vector3[] points, float cell)
+        {
+            Points = points;
+            this.cell = Math.Max(1f, cell);
+            for (var i = 0; i < points.Length; i++)
+            {
+                var k = Key(points[i]);
+                if (!cells.TryGetValue(k, out var list)) cells[k] = list = new List<int>();
+                list.Add(i);
+            }
+        }
+
+        private (int, int, int) Key(Vector3 p) => ((int)MathF.Floor(p.X / cell), (int)MathF.Floor(p.Y / cell), (int)MathF.Floor(p.Z / cell));
+
+        public int Nearest(Vector3 p, float maxDist, out float dist)
+        {
+            var best = -1;
+            var bestD2 = maxDist * maxDist;
+            var r = Math.Max(1, (int)MathF.Ceiling(maxDist / cell));
+            var (cx, cy, cz) = Key(p);
+            for (var dx = -r; dx <= r; dx++)
+                for (var dy = -r; dy <= r; dy++)
+                    for (var dz = -r; dz <= r; dz++)
+                    {
+                        if (!cells.TryGetValue((cx + dx, cy + dy, cz + dz), out var list)) continue;
+                        foreach (var i in list)
+                        {
+                            var d2 = Vector3.DistanceSquared(Points[i], p);
+                            if (d2 < bestD2) { bestD2 = d2; best = i; }
+                        }
+                    }
+            dist = best >= 0 ? MathF.Sqrt(bestD2) : float.MaxValue;
+            return best;
+        }
+
+        public List<int> Within(Vector3 p, float radius)
+        {
+            var found = new List<int>();
+            var r = Math.Max(1, (int)MathF.Ceiling(radius / cell));
+            var (cx, cy, cz) = Key(p);
+            var r2 = radius * radius;
+            for (var dx = -r; dx <= r; dx++)
+                for (var dy = -r; dy <= r; dy++)
+                    for (var dz = -r; dz <= r; dz++)
+                    {
+                        if (!cells.TryGetValue((cx + dx, cy + dy, cz + dz), out var list)) continue;
+                        foreach (var i in list)
+                            if (Vector3.DistanceSquared(Points[i], p) <= r2) found.Add(i);
+                    }
+            return found;
+        }
+
+        // Unit normal of the local plane around point i, or zero where the neighbourhood is not flat.
+        public Vector3 Normal(int i, float radius)
+        {
+            var nb = Within(Points[i], radius);
+            if (nb.Count < 5) return Vector3.Zero;
+            var c = Vector3.Zero;
+            foreach (var j in nb) c += Points[j];
+            c /= nb.Count;
+            double xx = 0, xy = 0, xz = 0, yy = 0, yz = 0, zz = 0;
+            foreach (var j in nb)
+            {
+                var d = Points[j] - c;
+                xx += d.X * d.X; xy += d.X * d.Y; xz += d.X * d.Z;
+                yy += d.Y * d.Y; yz += d.Y * d.Z; zz += d.Z * d.Z;
+            }
+            var (l0, n0, l1) = SmallestEigen(xx, xy, xz, yy, yz, zz);
+            return l0 < 0.1 * l1 ? n0 : Vector3.Zero;
+        }
+
+        // Smallest eigenvalue of a symmetric 3x3 matrix with its vector, and the middle eigenvalue.
+        public static (double l0, Vector3 n, double l1) SmallestEigen(double xx, double xy, double xz, double yy, double yz, double zz)
+        {
+            var m = new double[,] { { xx, xy, xz }, { xy, yy, yz }, { xz, yz, zz } };
+            var v = new double[,] { { 1, 0, 0 }, { 0, 1, 0 }, { 0, 0, 1 } };
+            for (var sweep = 0; sweep < 30; sweep++)
+            {
+                var off = m[0, 1] * m[0, 1] + m[0, 2] * m[0, 2] + m[1, 2] * m[1, 2];
+                if (off < 1e-18) break;
+                for (var p = 0; p < 3; p++)
+                    for (var q = p + 1; q < 3; q++)
+                    {
+                        if (Math.Abs(m[p, q]) < 1e-30) continue;
+                        var theta = (m[q, q] - m[p, p]) / (2 * m[p, q]);
+                        var t = theta == 0 ? 1 : Math.Sign(theta) / (Math.Abs(theta) + Math.Sqrt(theta * theta + 1));
+                        var c = 1 / Math.Sqrt(t * t + 1);
+                        var s = t * c;
+                        for (var k = 0; k < 3; k++) { var a = m[k, p]; var b = m[k, q]; m[k, p] = c * a - s * b; m[k, q] = s * a + c * b; }
+                        for (var k = 0; k < 3; k++) { var a = m[p, k]; var b = m[q, k]; m[p, k] = c * a - s * b; m[q, k] = s * a + c * b; }
+                        for (var k = 0; k < 3; k++) { var a = v[k, p]; var b = v[k, q]; v[k, p] = c * a - s * b; v[k, q] = s * a + c * b; }
+                    }
+            }
+            var order = new[] { 0, 1, 2 }.OrderBy(i => m[i, i]).ToArray();
+            var i0 = order[0];
+            return (m[i0, i0], Vector3.Normalize(new Vector3((float)v[0, i0], (float)v[1, i0], (float)v[2, i0])), m[order[1], order[1]]);
+        }
+    }
+}
