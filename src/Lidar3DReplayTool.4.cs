@@ -263,6 +263,31 @@ namespace DetourLite
             if (options.RandomLocalmapSmoke)
                 Console.WriteLine($"  random localmap sequence summary: comparisons={result.RandomLocalmapComparisons}, failures={result.RandomLocalmapFailures}, lowScores={result.RandomLocalmapLowScores}, slow={result.RandomLocalmapSlow}, skipped={result.RandomLocalmapSkipped}, rejected={result.RandomLocalmapRejected}, minScore={(result.RandomLocalmapMinScore == float.MaxValue ? 0 : result.RandomLocalmapMinScore):0.000}, avgMs={result.RandomLocalmapAvgMs:0.0}, p95Ms={result.RandomLocalmapP95Ms:0.0}");
             return result;
+
+            // Loads one frame, timing the file read and the in-memory conversion separately, and
+            // runs the per-file checks on each file once. The cloud is the valid points thinned
+            // on a 100 mm grid, capped at ten times the point limit.
+            (LidarOutput3D frame, Vector3[] cloud) LoadScanCloud(string path, Options options, string label, SequenceResult result)
+            {
+                var loadSw = Stopwatch.StartNew();
+                var frame = LoadLidarFrame(path);
+                loadSw.Stop();
+                loadTimes.Add(loadSw.Elapsed.TotalMilliseconds);
+                var preprocessSw = Stopwatch.StartNew();
+                var xyz = ToXyz(frame.points, options.IgnoreDistMm);
+                var cloud = Downsample(xyz, 100f, options.MaxPoints * 10);
+                preprocessSw.Stop();
+                preprocessTimes.Add(preprocessSw.Elapsed.TotalMilliseconds);
+                if (options.Verbose)
+                    Console.WriteLine($"    {label}: {Path.GetFileName(path)}, points={frame.points.Length}, valid={xyz.Length}, cloud={cloud.Length}");
+                if (projectionAdapter != null && projectedFiles.Add(path))
+                    RunProjection2DSmoke(path, frame.tick, frame.points.Length, xyz, projectionAdapter, options, result, projectionPreprocessTimes, projectionProjectTimes, projectionTotalTimes);
+                if (options.SemanticMaskSmoke && semanticMaskFiles.Add(path))
+                    RunSemanticMaskSmoke(path, frame.tick, frame.points.Length, xyz, options, result, semanticMaskTimes);
+                if (options.DeepSemanticSmoke && deepSemanticFiles.Count < options.DeepSemanticFrames && deepSemanticFiles.Add(path))
+                    RunDeepSemanticSmoke(path, frame.points, options, result, allFiles);
+                return (frame, cloud);
+            }
         }
 
         /// <summary>
