@@ -7,6 +7,6 @@ public class Planarize2DUsageTests
     {
         var (code, output) = ToolRunner.Run(Lidar3DPlanarize2DTool.Run);
         Assert.Equal(2, code);
-        Assert.Contains("usage", output, StringComparison.OrdinalIgnoreCase);
+        Assert.Contains("usage: DetourLite --planarize2d <result-dir>", output);
     }
 }
