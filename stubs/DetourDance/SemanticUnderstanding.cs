@@ -1,0 +1,16 @@
+// Plain stand-in for DetourDance's deep semantic backend, written for this project from its callers:
+// no model is here, so no backend is registered and every labelling request fails with LastError set.
+using System.Numerics;
+using DetourDance.Lidar3DSLAM;
+
+namespace DetourDance
+{
+    public static class SemanticUnderstanding
+    {
+        public static bool DeepBackendRegistered => throw new NotImplementedException();
+        public static string LastError => throw new NotImplementedException();
+
+        public static bool TryLabelPoints(Vector3[] xyz, float[] intensity, float[] progression, float minRangeMm, float maxRangeMm,
+            CloudPointLabel[] labels, float[] confidence, out double inferMs, out string info, out int labeledPoints) => throw new NotImplementedException();
+    }
+}
