@@ -25,4 +25,3 @@ namespace DetourCore.Utils { internal class NsPlaceholder_DetourCore_Utils { } }
 namespace DetourCore.Versioning { internal class NsPlaceholder_DetourCore_Versioning { } }
 namespace DetourCore._3D { internal class NsPlaceholder_DetourCore__3D { } }
 namespace DetourCore._3D.pointcloud { internal class NsPlaceholder_DetourCore__3D_pointcloud { } }
-namespace DetourCore.LocatorTypes { public class Locator { public class PosSettings {} } }
