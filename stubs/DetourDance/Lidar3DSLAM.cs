@@ -1,6 +1,9 @@
 // Stand-in for DetourDance's 3D lidar odometry, written for this project from its callers: scan
 // registration of a point set onto a map that a Queryer3D answers, and the GPU hooks, which report
-// that no device is here so that callers take their CPU path.
+// that no device is here so that callers take their CPU path. Where the queryer answers with a
+// line descriptor's own point, the registration measures the residual along the local surface
+// normal of the queryer's descriptors, so that points may slide along walls (point-to-plane).
+using System.Runtime.CompilerServices;
 using System.Numerics;
 using DetourCore;
 using DetourCore.Algorithms;
@@ -77,12 +80,23 @@ namespace DetourDance.Lidar3DSLAM
             public float Rmse => sumW <= 0 ? float.MaxValue : (float)Math.Sqrt(sumSq / sumW);
         }
 
+        private static readonly ConditionalWeakTable<Queryer3D, Vector3[]> lineNormals = new();
+
+        // Unit normals of the planar neighbourhoods of the queryer's line descriptors, zero elsewhere.
+        private static Vector3[] LineNormals(Queryer3D queryer) => lineNormals.GetValue(queryer, q =>
+        {
+            var pts = q.lines.Select(l => l.xyz).ToArray();
+            var grid = new PointGrid(pts, 700f);
+            return Enumerable.Range(0, pts.Length).Select(i => grid.Normal(i, 900f)).ToArray();
+        });
+
         // One round of correspondences at pose qt; pairs are collected when src is given.
         private static Fit Correspond(Queryer3D queryer, Vector3[] points, int[] types, QT_Transform qt, int maxPoints,
-            List<Vector3> src, List<Vector3> dst, List<float> w, int[] perType)
+            List<Vector3> src, List<Vector3> dst, List<float> w, int[] perType, List<Vector3> nrm = null)
         {
             qt.computeMat();
             var fit = new Fit();
+            var normals = LineNormals(queryer);
             var stride = maxPoints > 0 && points.Length > maxPoints ? points.Length / (double)maxPoints : 1.0;
             for (var k = 0.0; k < points.Length; k += stride)
             {
@@ -93,7 +107,22 @@ namespace DetourDance.Lidar3DSLAM
                 var r = queryer.NN(q, type);
                 if (r.idx < 0 || !(r.w > 0) || !float.IsFinite(r.proj.X)) continue;
                 fit.matched++;
-                var diff = r.proj - q;
+                var target = r.proj;
+                var weight = r.w;
+                var normal = Vector3.Zero;
+                if (r.type == 1 && r.idx < normals.Length && queryer.lines[r.idx].xyz == r.proj)
+                {
+                    // A bare point match: measured along the surface normal where the map is flat
+                    // there; elsewhere it only counts towards the score, as point spacing would bias it.
+                    if (normals[r.idx] != Vector3.Zero)
+                    {
+                        normal = normals[r.idx];
+                        target = q - normal * Vector3.Dot(q - r.proj, normal);
+                    }
+                    else
+                        weight = 0f;
+                }
+                var diff = target - q;
                 fit.sumSq += r.w * diff.LengthSquared();
                 fit.sumW += r.w;
                 // Yaw lever: how much a turn about Z moves this point along its residual.
@@ -104,8 +133,9 @@ namespace DetourDance.Lidar3DSLAM
                 fit.yawLever += tangent.LengthSquared() / 1e6;
                 if (perType != null && type >= 0 && type < perType.Length) perType[type]++;
                 src?.Add(q);
-                dst?.Add(r.proj);
-                w?.Add(r.w);
+                dst?.Add(target);
+                w?.Add(weight);
+                nrm?.Add(normal);
             }
             if (queryer.UseGpuCorrespondence)
             {
@@ -127,19 +157,20 @@ namespace DetourDance.Lidar3DSLAM
             var src = new List<Vector3>();
             var dst = new List<Vector3>();
             var w = new List<float>();
+            var nrm = new List<Vector3>();
             Fit last = default;
             for (var it = 0; it < iterations; it++)
             {
-                src.Clear(); dst.Clear(); w.Clear();
+                src.Clear(); dst.Clear(); w.Clear(); nrm.Clear();
                 var perType = new int[4];
-                last = Correspond(queryer, points, types, qt, 0, src, dst, w, perType);
+                last = Correspond(queryer, points, types, qt, 0, src, dst, w, perType, nrm);
                 ScanRegProbeLastIters = it + 1;
                 if (src.Count < Math.Max(3, minMatchesPerType))
                 {
                     ScanRegProbeLastBreakReason = 3;
                     break;
                 }
-                var step = RigidFit.Solve(src, dst, w);
+                var step = RigidFit.SolveLinearized(src, dst, nrm, w);
                 var next = step * qt;
                 if (!ScanRegProbeDisableStagnationRevert)
                 {

@@ -49,6 +49,71 @@ namespace DetourDance.Lidar3DSLAM
             return QT_Transform.Create(q, cd - Vector3.Transform(cs, q));
         }
 
+        // One Gauss-Newton step of point-to-plane alignment: pairs with a normal count along it,
+        // pairs without one count along all three axes.
+        public static QT_Transform SolveLinearized(IReadOnlyList<Vector3> src, IReadOnlyList<Vector3> dst, IReadOnlyList<Vector3> normals, IReadOnlyList<float> w)
+        {
+            var a = new double[6, 6];
+            var b = new double[6];
+            void Row(Vector3 q, Vector3 n, double r, double wt)
+            {
+                var c = Vector3.Cross(q, n);
+                double[] j = { c.X, c.Y, c.Z, n.X, n.Y, n.Z };
+                for (var i = 0; i < 6; i++)
+                {
+                    b[i] -= wt * j[i] * r;
+                    for (var k = 0; k < 6; k++) a[i, k] += wt * j[i] * j[k];
+                }
+            }
+            for (var i = 0; i < src.Count; i++)
+            {
+                var d = src[i] - dst[i];
+                if (normals[i] != Vector3.Zero) Row(src[i], normals[i], Vector3.Dot(d, normals[i]), w[i]);
+                else
+                {
+                    Row(src[i], Vector3.UnitX, d.X, w[i]);
+                    Row(src[i], Vector3.UnitY, d.Y, w[i]);
+                    Row(src[i], Vector3.UnitZ, d.Z, w[i]);
+                }
+            }
+            for (var i = 0; i < 6; i++) a[i, i] += 1e-6 * (1 + a[i, i]);
+            var x = SolveSymmetric(a, b);
+            if (x == null) return QT_Transform.Zero;
+            var omega = new Vector3((float)x[0], (float)x[1], (float)x[2]);
+            var angle = omega.Length();
+            var q = angle < 1e-12f ? Quaternion.Identity : Quaternion.CreateFromAxisAngle(omega / angle, angle);
+            return QT_Transform.Create(q, new Vector3((float)x[3], (float)x[4], (float)x[5]));
+        }
+
+        // Gaussian elimination with partial pivoting; null when singular.
+        private static double[] SolveSymmetric(double[,] a, double[] b)
+        {
+            var n = b.Length;
+            var m = (double[,])a.Clone();
+            var x = (double[])b.Clone();
+            for (var col = 0; col < n; col++)
+            {
+                var piv = col;
+                for (var r = col + 1; r < n; r++)
+                    if (Math.Abs(m[r, col]) > Math.Abs(m[piv, col])) piv = r;
+                if (Math.Abs(m[piv, col]) < 1e-12) return null;
+                for (var k = 0; k < n; k++) (m[col, k], m[piv, k]) = (m[piv, k], m[col, k]);
+                (x[col], x[piv]) = (x[piv], x[col]);
+                for (var r = col + 1; r < n; r++)
+                {
+                    var f = m[r, col] / m[col, col];
+                    for (var k = col; k < n; k++) m[r, k] -= f * m[col, k];
+                    x[r] -= f * x[col];
+                }
+            }
+            for (var r = n - 1; r >= 0; r--)
+            {
+                for (var k = r + 1; k < n; k++) x[r] -= m[r, k] * x[k];
+                x[r] /= m[r, r];
+            }
+            return x;
+        }
+
         // Jacobi sweeps on a symmetric 4x4 matrix.
         private static double[] LargestEigenvector4(double[,] a)
         {
