@@ -7,10 +7,17 @@ namespace DetourDance
 {
     public static class SemanticUnderstanding
     {
-        public static bool DeepBackendRegistered => throw new NotImplementedException();
-        public static string LastError => throw new NotImplementedException();
+        public static bool DeepBackendRegistered => false;
+        public static string LastError { get; private set; } = "";
 
         public static bool TryLabelPoints(Vector3[] xyz, float[] intensity, float[] progression, float minRangeMm, float maxRangeMm,
-            CloudPointLabel[] labels, float[] confidence, out double inferMs, out string info, out int labeledPoints) => throw new NotImplementedException();
+            CloudPointLabel[] labels, float[] confidence, out double inferMs, out string info, out int labeledPoints)
+        {
+            inferMs = 0;
+            info = "";
+            labeledPoints = 0;
+            LastError = "no deep semantic model in this build";
+            return false;
+        }
     }
 }
