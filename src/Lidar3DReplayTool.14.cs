@@ -83,55 +83,55 @@ internal static partial class Lidar3DReplayTool
             // summaries. viewerFiles lists only the PLY files that were written for this sequence.
             sequences.Add(new {
                 name = sequenceName,
-                dir = result.Dir,
+                path = result.Dir,
                 files = result.Files,
                 metrics = new {
-                    min = Round(result.MinScore == float.MaxValue ? 0 : result.MinScore),
-                    avg = Round(result.AvgMs),
-                    p95Preprocess = Round(result.ScanPreprocessP95Ms),
-                    p95Load = Round(result.ScanLoadP95Ms),
+                    coarseMinScore = Round(result.MinScore == float.MaxValue ? 0 : result.MinScore),
+                    coarseAvgMs = Round(result.AvgMs),
+                    scanPreprocessP95Ms = Round(result.ScanPreprocessP95Ms),
+                    scanLoadP95Ms = Round(result.ScanLoadP95Ms),
                     projection2dSamples = result.Projection2DSamples,
                     projection2dLowConfidence = result.Projection2DLowConfidence,
-                    projection2dMinProjectedPoints = result.Projection2DMinProjectedPoints,
-                    p95Projection2d = Round(result.Projection2DTotalP95Ms),
+                    projection2dMinPoints = result.Projection2DMinProjectedPoints,
+                    projection2dP95Ms = Round(result.Projection2DTotalP95Ms),
                     semanticMaskSamples = result.SemanticMaskSamples,
-                    semanticMaskFilteredPoints = result.SemanticMaskFilteredPoints,
+                    semanticMaskFiltered = result.SemanticMaskFilteredPoints,
                     semanticMaskProbeFiltered = result.SemanticMaskProbeFiltered,
                     semanticMaskProbeTagged = result.SemanticMaskProbeTagged,
-                    p95SemanticMask = Round(result.SemanticMaskP95Ms),
-                    p95Reg = Round(result.ScanRegP95Ms),
+                    semanticMaskP95Ms = Round(result.SemanticMaskP95Ms),
+                    scanregP95Ms = Round(result.ScanRegP95Ms),
                     exportFrames = result.ExportFrames,
-                    exportP95Preprocess = Round(result.ExportPreprocessP95Ms),
-                    exportP95Load = Round(result.ExportLoadP95Ms),
-                    exportP95Reg = Round(result.ExportScanRegP95Ms),
-                    exportP95Step = Round(result.ExportStepP95Ms),
+                    exportPreprocessP95Ms = Round(result.ExportPreprocessP95Ms),
+                    exportLoadP95Ms = Round(result.ExportLoadP95Ms),
+                    exportScanregP95Ms = Round(result.ExportScanRegP95Ms),
+                    exportStepP95Ms = Round(result.ExportStepP95Ms),
                     exportFallbacks = result.ExportFallbacks,
                     exportRejected = result.ExportRejected,
-                    loopClosureCandidate = result.LoopClosureCandidate,
-                    loopClosureAccepted = result.LoopClosureAccepted,
-                    loopClosureApplied = result.LoopClosureApplied,
-                    loopClosureScore = Round(result.LoopClosureScore),
-                    loopClosureRmse = Round(result.LoopClosureRmse),
-                    loopClosureEndpointMm = Round(result.LoopClosureEndpointMm),
-                    loopClosureDriftMm = Round(result.LoopClosureDriftMm),
-                    localmapMin = Round(result.LocalmapMinScore == float.MaxValue ? 0 : result.LocalmapMinScore),
-                    localmapP95 = Round(result.LocalmapP95Ms),
-                    localmapBuild = Round(result.LocalmapBuildMs),
-                    localmapCoarse = Round(result.LocalmapCoarseMs),
-                    localmapFine = Round(result.LocalmapFineMs),
+                    loopCandidate = result.LoopClosureCandidate,
+                    loopAccepted = result.LoopClosureAccepted,
+                    loopCorrectionApplied = result.LoopClosureApplied,
+                    loopScore = Round(result.LoopClosureScore),
+                    loopRmse = Round(result.LoopClosureRmse),
+                    loopEndpointMm = Round(result.LoopClosureEndpointMm),
+                    loopDriftMm = Round(result.LoopClosureDriftMm),
+                    localmapMinScore = Round(result.LocalmapMinScore == float.MaxValue ? 0 : result.LocalmapMinScore),
+                    localmapP95Ms = Round(result.LocalmapP95Ms),
+                    localmapBuildMs = Round(result.LocalmapBuildMs),
+                    localmapCoarseMs = Round(result.LocalmapCoarseMs),
+                    localmapFineMs = Round(result.LocalmapFineMs),
                     localmapEval = Round(result.LocalmapEvalMs),
                     localmapSelfP95 = Round(result.LocalmapSelfP95Ms),
-                    localmapSelfIter = Round(result.LocalmapSelfIterAvgMs),
-                    localmapSelfBefore = Round(result.LocalmapSelfQualityBefore),
-                    localmapSelfAfter = Round(result.LocalmapSelfQualityAfter),
-                    localmapSelfVoxels = result.LocalmapSelfQualityVoxels,
-                    scanToLocalmapP95 = Round(result.ScanToLocalmapP95Ms),
-                    scanToLocalmapIter = Round(result.ScanToLocalmapIterAvgMs),
-                    scanToLocalmapBefore = Round(result.ScanToLocalmapBeforeRmse),
-                    scanToLocalmapAfter = Round(result.ScanToLocalmapAfterRmse),
-                    scanToLocalmapMin = Round(result.ScanToLocalmapMinScore == float.MaxValue ? 0 : result.ScanToLocalmapMinScore),
-                    randomLocalmapMin = Round(result.RandomLocalmapMinScore == float.MaxValue ? 0 : result.RandomLocalmapMinScore),
-                    randomLocalmapP95 = Round(result.RandomLocalmapP95Ms)
+                    selfTuneIterMs = Round(result.LocalmapSelfIterAvgMs),
+                    selfTuneQualityBefore = Round(result.LocalmapSelfQualityBefore),
+                    selfTuneQualityAfter = Round(result.LocalmapSelfQualityAfter),
+                    selfTuneQualityVoxels = result.LocalmapSelfQualityVoxels,
+                    scanToLocalmapP95Ms = Round(result.ScanToLocalmapP95Ms),
+                    scanToLocalmapIterMs = Round(result.ScanToLocalmapIterAvgMs),
+                    scanToLocalmapBeforeRmse = Round(result.ScanToLocalmapBeforeRmse),
+                    scanToLocalmapAfterRmse = Round(result.ScanToLocalmapAfterRmse),
+                    scanToLocalmapMinScore = Round(result.ScanToLocalmapMinScore == float.MaxValue ? 0 : result.ScanToLocalmapMinScore),
+                    randomMinScore = Round(result.RandomLocalmapMinScore == float.MaxValue ? 0 : result.RandomLocalmapMinScore),
+                    randomP95Ms = Round(result.RandomLocalmapP95Ms)
                 },
                 trajectory = result.Trajectory.Select(point => new {
                     frame = point.FrameIndex,
@@ -141,15 +141,15 @@ internal static partial class Lidar3DReplayTool
                 }).ToArray(),
                 localmap = RegistrationMeta(result.LocalmapViz),
                 randomLocalmap = RegistrationMeta(result.RandomLocalmapViz),
-                localmapSelf = SelfTuneMeta(result.LocalmapSelfViz),
+                selfTune = SelfTuneMeta(result.LocalmapSelfViz),
                 scanToLocalmap = ScanToLocalmapMeta(result.ScanToLocalmapViz),
-                viewerFiles = files
+                ply = files
             });
         }
         // "O" gives a round-trip ISO 8601 timestamp that includes the local offset.
         var payload = new {
             generated = DateTimeOffset.Now.ToString("O", CultureInfo.InvariantCulture),
-            sequences
+            scenes = sequences
         };
         var json = JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = false });
         // The manifest is a script that assigns a global, not a plain JSON file. The viewer page
@@ -344,10 +344,10 @@ internal static partial class Lidar3DReplayTool
         if (viz == null) return null;
         return new {
             method = viz.Kind,
-            startA = viz.StartA,
-            startB = viz.StartB,
-            frames = viz.Frames,
-            gap = viz.Gap,
+            StartA = viz.StartA,
+            StartB = viz.StartB,
+            Frames = viz.Frames,
+            Gap = viz.Gap,
             score = Round(viz.Score),
             rmse = Round(viz.Rmse),
             ms = Round(viz.Ms),
@@ -366,8 +366,8 @@ internal static partial class Lidar3DReplayTool
     {
         if (viz == null) return null;
         return new {
-            frameIndex = viz.FrameIndex,
-            rejected = viz.Rejected,
+            FrameIndex = viz.FrameIndex,
+            Rejected = viz.Rejected,
             beforeScore = Round(viz.BeforeScore),
             afterScore = Round(viz.AfterScore),
             beforeRmse = Round(viz.BeforeRmse),
@@ -380,13 +380,13 @@ internal static partial class Lidar3DReplayTool
             afterThinness = Round(viz.AfterThinness),
             qualityVoxels = viz.QualityVoxels,
             supportStart = viz.SupportStart,
-            supportFrames = viz.SupportFrames,
+            SupportFrames = viz.SupportFrames,
             movingStart = viz.MovingStart,
-            movingFrames = viz.MovingFrames,
+            MovingFrames = viz.MovingFrames,
             supportPoseSpanMm = Round(viz.SupportPoseSpanMm),
             movingPoseSpanMm = Round(viz.MovingPoseSpanMm),
-            supportPointCount = viz.SupportPointCount,
-            movingPointCount = viz.MovingPointCount
+            SupportPointCount = viz.SupportPointCount,
+            MovingPointCount = viz.MovingPointCount
         };
     }
 
@@ -394,7 +394,7 @@ internal static partial class Lidar3DReplayTool
     {
         if (viz == null) return null;
         return new {
-            trial = viz.Trial,
+            Trial = viz.Trial,
             beforeScore = Round(viz.BeforeScore),
             afterScore = Round(viz.AfterScore),
             beforeRmse = Round(viz.BeforeRmse),
@@ -407,12 +407,12 @@ internal static partial class Lidar3DReplayTool
             initErrorRot = Round(viz.InitErrorRot),
             poseErrorT = Round(viz.PoseErrorT),
             poseErrorRot = Round(viz.PoseErrorRot),
-            supportStart = viz.SupportStart,
-            supportFrames = viz.SupportFrames,
-            currentFrame = viz.CurrentFrame,
-            mapPointCount = viz.MapPointCount,
-            scanPointCount = viz.ScanPointCount,
-            sampledPointCount = viz.SampledPointCount,
+            SupportStart = viz.SupportStart,
+            SupportFrames = viz.SupportFrames,
+            CurrentFrame = viz.CurrentFrame,
+            MapPointCount = viz.MapPointCount,
+            ScanPointCount = viz.ScanPointCount,
+            SampledPointCount = viz.SampledPointCount,
             supportPoseSpanMm = Round(viz.SupportPoseSpanMm)
         };
     }

@@ -273,7 +273,7 @@ namespace DetourLite {
                     scanToLocalmap = (object)null,
                     keyframes = (object)null,
                     diagnostics = (object)null,
-                    plys
+                    ply = plys
                 });
                 Console.WriteLine($"render3d-results: viewer scene {name}, mapPly={plys.ContainsKey("map")}, trajFrames={trajPoints.Count}");
             }
