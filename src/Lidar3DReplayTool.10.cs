@@ -1,14 +1,8 @@
 using System.Numerics;
-using CycleGUI.Draw3D;
 using DetourCore.Algorithms;
-using DetourCore.Basic;
 using CycleGUI;
 using DetourDance.Lidar3DSLAM;
 using static DetourDance.Lidar3DSLAM.Lidar3DOdometry;
-using DetourDance.Lidar3DSLAM.RealtimeLidar3D;
-using DetourDance.Odometry;
-using DetourDance.ProcessableLidar3D;
-using FundamentalLib.Collection3;
 
 namespace DetourLite;
 

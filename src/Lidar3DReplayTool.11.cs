@@ -1,8 +1,6 @@
 using DetourCore.Algorithms;
 using DetourCore;
-using DetourCore.Geometry;
 using DetourDance.Lidar3DSLAM;
-using DetourDance.Lidar3DSimulation;
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;

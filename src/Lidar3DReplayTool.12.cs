@@ -1,7 +1,5 @@
 using DetourCore;
 using DetourCore.Algorithms;
-using DetourCore.Algorithms.CVSLAM;
-using DetourCore.Algorithms.SLAM;
 using DetourDance;
 using DetourDance.Lidar3DSLAM;
 using System.Buffers.Binary;

@@ -1,6 +1,5 @@
 using DetourCore.Debug;
 using FundamentalLib;
-using FundamentalLib.SlamPositioning.Pipeline;
 
 namespace DetourLite
 {

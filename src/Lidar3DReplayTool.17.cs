@@ -1,6 +1,3 @@
-using DetourCore.Basic;
-using DetourCore.Misc;
-using DetourCore.LidarThings;
 using System.Text;
 
 namespace DetourLite;

@@ -8,7 +8,6 @@ using System.Text.Json;
 using Newtonsoft.Json;
 using DetourDance.Lidar3D;
 using DetourCore.Algorithms;
-using DetourCore.Utils;
 
 namespace DetourLite
 {

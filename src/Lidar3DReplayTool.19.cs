@@ -10,10 +10,8 @@ using System.Numerics;
 using DetourCore;
 using DetourCore.Algorithms;
 using DetourCore.Debug;
-using DetourCore.KissICPnet;
 using static DetourCore.LessMath;
 using DetourDance.Lidar3DSLAM;
-using DetourDance.Lidar3DSLAM.OdometryAlgorithm;
 
 namespace DetourLite;
 

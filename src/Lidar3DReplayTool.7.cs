@@ -1,7 +1,5 @@
 using DetourCore.Algorithms;
-using DetourCore.Geometry;
 using DetourDance.Lidar3DSLAM;
-using FundamentalLib.PracticalLifeHacksLib;
 using System;
 using System.Buffers;
 using System.Collections.Generic;

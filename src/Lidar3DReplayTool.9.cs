@@ -1,6 +1,5 @@
 using DetourCore.Algorithms;
 using DetourCore.Debug;
-using DetourDance.Lidar3DLocalization;
 using DetourDance.Lidar3DSLAM;
 using System;
 using System.Linq;

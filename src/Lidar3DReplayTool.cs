@@ -2,7 +2,6 @@ using System.Numerics;
 using DetourCore.Algorithms;
 using DetourCore.Debug;
 using DetourCore.Types;
-using DetourCore.Versioning;
 
 namespace DetourLite;
 

@@ -16,7 +16,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Drawing.Printing;
 using DetourCore.Algorithms;
 using DetourCore;
-using DetourCore.Misc;
 using DetourCore.CartDefinition.LayoutDefinition;
 using DetourCore.CartDefinition.Lidar;
 using Newtonsoft.Json;
