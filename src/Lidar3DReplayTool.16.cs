@@ -13,7 +13,6 @@ using System.Text.Json;
 using Newtonsoft.Json;
 using DetourCore;
 using DetourDance;
-using static FundamentalLib.StaticFuncs;
 
 namespace DetourLite
 {

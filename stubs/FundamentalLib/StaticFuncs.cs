@@ -1,4 +1,0 @@
-namespace FundamentalLib
-{
-    public static class StaticFuncs { }
-}
