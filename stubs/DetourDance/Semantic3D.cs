@@ -76,9 +76,9 @@ namespace DetourDance.Lidar3DSLAM
             var cellNeighbours = new int[centroids.Length];
             for (int c = 0; c < centroids.Length; c++)
             {
-                cellNeighbours[c] = grid.Within(centroids[c], 300f).Count;
-                var n = grid.Normal(c, Math.Clamp(centroids[c].Length() * 0.04f, 300f, 600f));
-                cellNormal[c] = n.Z < 0 ? -n : n;
+                var nb = grid.Within(centroids[c], Math.Clamp(centroids[c].Length() * 0.03f, 300f, 450f));
+                cellNeighbours[c] = nb.Count;
+                if (nb.Count >= 5) cellNormal[c] = FlatNormal(nb.Select(j => centroids[j]).ToList());
             }
             var normal = new Vector3[xyz.Length];
             var neighbours = new int[xyz.Length];
@@ -102,27 +102,31 @@ namespace DetourDance.Lidar3DSLAM
             var mean = Vector3.Zero;
             foreach (int i in flat) mean += normal[i];
             n = Vector3.Normalize(mean);
-            var nn = n;
+            var fit = n;
             // The most populated 50 mm band of heights along that normal is the first guess.
-            d = (flat.GroupBy(i => (int)MathF.Floor(Vector3.Dot(nn, xyz[i]) / 50f)).OrderByDescending(g => g.Count()).First().Key + 0.5f) * 50f;
+            float offset = (flat.GroupBy(i => (int)MathF.Floor(Vector3.Dot(fit, xyz[i]) / 50f)).OrderByDescending(g => g.Count()).First().Key + 0.5f) * 50f;
             for (int iter = 0; iter < 4; iter++)
             {
-                var m = Vector3.Zero;
-                var near = new List<Vector3>();
-                for (int i = 0; i < xyz.Length; i++)
-                    if (valid[i] && MathF.Abs(Vector3.Dot(n, xyz[i]) - d) < 100f) { near.Add(xyz[i]); m += xyz[i]; }
-                if (near.Count < 30) return false;
-                m /= near.Count;
-                var c = new double[6];
-                foreach (var e in near.Select(p => p - m))
-                {
-                    c[0] += e.X * e.X; c[1] += e.X * e.Y; c[2] += e.X * e.Z; c[3] += e.Y * e.Y; c[4] += e.Y * e.Z; c[5] += e.Z * e.Z;
-                }
-                var fit = PointGrid.SmallestEigen(c[0], c[1], c[2], c[3], c[4], c[5]).n;
-                n = fit.Z < 0 ? -fit : fit;
-                d = Vector3.Dot(n, m);
+                var near = Enumerable.Range(0, xyz.Length).Where(i => valid[i] && MathF.Abs(Vector3.Dot(fit, xyz[i]) - offset) < 100f).Select(i => xyz[i]).ToList();
+                if (near.Count < 30 || (fit = FlatNormal(near)) == Vector3.Zero) return false;
+                offset = near.Average(p => Vector3.Dot(fit, p));
             }
+            n = fit;
+            d = offset;
             return true;
+        }
+
+        // Unit normal, pointing up, of the plane through the points; zero where they are not flat.
+        private static Vector3 FlatNormal(List<Vector3> pts)
+        {
+            var m = pts.Aggregate(Vector3.Zero, (a, p) => a + p) / pts.Count;
+            var c = new double[6];
+            foreach (var e in pts.Select(p => p - m))
+            {
+                c[0] += e.X * e.X; c[1] += e.X * e.Y; c[2] += e.X * e.Z; c[3] += e.Y * e.Y; c[4] += e.Y * e.Z; c[5] += e.Z * e.Z;
+            }
+            var (l0, n, l1) = PointGrid.SmallestEigen(c[0], c[1], c[2], c[3], c[4], c[5]);
+            return l0 < 0.1 * l1 ? (n.Z < 0 ? -n : n) : Vector3.Zero;
         }
     }
 
