@@ -142,7 +142,7 @@ internal static partial class Lidar3DReplayTool
         const int TilePixels = 512;
         if (cells == null || cells.Count == 0) return;
         Directory.CreateDirectory(dir);
-        int maxCount = cells.Max(c => c.Count);
+        int maxCount = DensityReferenceCount(cells);
         foreach (var tile in cells.GroupBy(c => (X: (int)Math.Floor(c.XYMeters.X / ZSpanCellMeters / TilePixels), Y: (int)Math.Floor(c.XYMeters.Y / ZSpanCellMeters / TilePixels))))
         {
             using var bitmap = new Bitmap(TilePixels, TilePixels, PixelFormat.Format32bppArgb);
@@ -158,15 +158,21 @@ internal static partial class Lidar3DReplayTool
     }
 
     /// <summary>
-    /// Cells whose points span a tall Z range are walls and are drawn bright blue; low, flat cells
-    /// (floor) stay dim. Denser cells are more opaque.
+    /// Walls gather many points over a tall Z range in one cell, so a cell is drawn brighter and
+    /// bluer the denser it is (against refCount) and the taller its Z span; thin, sparse cells
+    /// (floor, ceiling) stay dim.
     /// </summary>
-    private static Color DensityColor(TopDownDensityPoint cell, int maxCount)
+    private static Color DensityColor(TopDownDensityPoint cell, int refCount)
     {
-        float wall = Clamp01(cell.ZSpanMeters / 1.2f);
-        float dense = Clamp01(MathF.Log(1 + cell.Count) / MathF.Log(2 + Math.Max(1, maxCount)));
-        return Color.FromArgb((int)(120 + 135 * dense), (int)(40 + 37 * wall), (int)(60 + 122 * wall), (int)(70 + 185 * wall));
+        float wall = Clamp01(cell.ZSpanMeters / 1.2f) * Clamp01(cell.Count / (float)Math.Max(1, refCount));
+        return Color.FromArgb(255, (int)(30 + 70 * wall), (int)(40 + 175 * wall), (int)(48 + 207 * wall));
     }
+
+    /// <summary>
+    /// The 90th percentile of the cell counts, which a wall cell reaches.
+    /// </summary>
+    private static int DensityReferenceCount(IReadOnlyList<TopDownDensityPoint> cells) =>
+        cells.Count == 0 ? 1 : cells.Select(c => c.Count).OrderBy(c => c).ElementAt((int)(cells.Count * 0.9));
 
     /// <summary>
     /// FNV-1a over the UTF-16 code units, so a name gives the same value in every run and on every
@@ -227,7 +233,7 @@ internal static partial class Lidar3DReplayTool
         {
             g.Clear(Color.Black);
             float cellPx = Math.Max(1f, ZSpanCellMeters * scale);
-            int maxCount = cells.Count > 0 ? cells.Max(c => c.Count) : 1;
+            int maxCount = DensityReferenceCount(cells);
             foreach (var c in cells)
             {
                 var p = ToPixel(c.XYMeters);
