@@ -40,8 +40,9 @@ namespace DetourCore
             return new Vector3(roll, pitch, yaw);
         }
 
-        // Spatial hash of an integer cell.
-        public static int toId(int x, int y, int z) => unchecked(x * 73856093 ^ y * 19349663 ^ z * 83492791);
+        // Id of an integer cell: 11 bits of x and y and 10 of z, so cells within ±1024 (±512 in z)
+        // of the origin never share an id.
+        public static int toId(int x, int y, int z) => ((x & 0x7FF) << 21) | ((y & 0x7FF) << 10) | (z & 0x3FF);
 
         public static int toId(Vector3 cell) => toId((int)MathF.Floor(cell.X), (int)MathF.Floor(cell.Y), (int)MathF.Floor(cell.Z));
 
