@@ -178,6 +178,7 @@ namespace DetourDance.Lidar3DSLAM
             public readonly PointGrid Grid;
             private readonly Vector3[] normals;
             private readonly float inlierDistance;
+            private readonly float matchDistance;
 
             public Target(Vector3[] reference, Options o)
             {
@@ -186,6 +187,7 @@ namespace DetourDance.Lidar3DSLAM
                 normals = new Vector3[pts.Length];
                 for (var i = 0; i < pts.Length; i++) normals[i] = Grid.Normal(i, o.MatchVoxelSize);
                 inlierDistance = o.MatchVoxelSize / 3;
+                matchDistance = Math.Max(o.MatchVoxelSize, o.MaxMatchDistance);
             }
 
             // The nearest reference point, or its foot on the local plane where there is one.
@@ -207,20 +209,24 @@ namespace DetourDance.Lidar3DSLAM
                 return true;
             }
 
+            // score: the share of points within the inlier distance; rmse: over every point that
+            // finds a reference point within the match distance.
             public Result Evaluate(Vector3[] moving, QT_Transform qt)
             {
                 qt.computeMat();
                 var r = new Result { qt = qt };
                 double sum = 0;
+                var matched = 0;
                 foreach (var p in moving)
                 {
                     r.tested++;
-                    if (!Match(qt.Transform(p), inlierDistance * 2, out _, out var res) || res > inlierDistance) continue;
-                    r.inliers++;
+                    if (!Match(qt.Transform(p), matchDistance, out _, out var res)) continue;
+                    matched++;
                     sum += res * res;
+                    if (res <= inlierDistance) r.inliers++;
                 }
                 r.score = r.tested == 0 ? 0 : r.inliers / (float)r.tested;
-                r.rmse = r.inliers == 0 ? float.MaxValue : (float)Math.Sqrt(sum / r.inliers);
+                r.rmse = matched == 0 ? float.MaxValue : (float)Math.Sqrt(sum / matched);
                 return r;
             }
         }

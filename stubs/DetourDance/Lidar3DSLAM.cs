@@ -90,9 +90,15 @@ namespace DetourDance.Lidar3DSLAM
             return Enumerable.Range(0, pts.Length).Select(i => grid.Normal(i, 900f)).ToArray();
         });
 
-        // One round of correspondences at pose qt; pairs are collected when src is given.
+        private sealed class Pairs
+        {
+            public readonly List<Vector3> Src = new(), Dst = new(), Normal = new();
+            public readonly List<float> W = new();
+        }
+
+        // One round of correspondences at pose qt; pairs are collected when given.
         private static Fit Correspond(Queryer3D queryer, Vector3[] points, int[] types, QT_Transform qt, int maxPoints,
-            List<Vector3> src, List<Vector3> dst, List<float> w, int[] perType, List<Vector3> nrm = null)
+            Pairs pairs, int[] perType)
         {
             qt.computeMat();
             var fit = new Fit();
@@ -123,19 +129,23 @@ namespace DetourDance.Lidar3DSLAM
                         weight = 0f;
                 }
                 var diff = target - q;
-                fit.sumSq += r.w * diff.LengthSquared();
-                fit.sumW += r.w;
-                // Yaw lever: how much a turn about Z moves this point along its residual.
+                fit.sumSq += weight * diff.LengthSquared();
+                fit.sumW += weight;
+                // Yaw lever: how much a turn about Z moves this point along the direction that
+                // its residual is measured in.
                 var tangent = new Vector3(-q.Y, q.X, 0);
                 var len = diff.Length();
-                if (len > 1e-3f)
-                    fit.yawInfo += Math.Pow(Vector3.Dot(tangent, diff / len) / 1000.0, 2);
-                fit.yawLever += tangent.LengthSquared() / 1e6;
+                var along = normal != Vector3.Zero ? normal : len > 1e-3f ? diff / len : Vector3.Zero;
+                if (weight > 0)
+                {
+                    fit.yawInfo += Math.Pow(Vector3.Dot(tangent, along) / 1000.0, 2);
+                    fit.yawLever += tangent.LengthSquared() / 1e6;
+                }
                 if (perType != null && type >= 0 && type < perType.Length) perType[type]++;
-                src?.Add(q);
-                dst?.Add(target);
-                w?.Add(weight);
-                nrm?.Add(normal);
+                pairs?.Src.Add(q);
+                pairs?.Dst.Add(target);
+                pairs?.W.Add(weight);
+                pairs?.Normal.Add(normal);
             }
             if (queryer.UseGpuCorrespondence)
             {
@@ -154,37 +164,36 @@ namespace DetourDance.Lidar3DSLAM
             var stopDeg = ScanRegProbeLegacyStop ? 0.05f : 0.005f;
             ScanRegProbeLastBreakReason = 0;
             ScanRegProbeLastIters = 0;
-            var src = new List<Vector3>();
-            var dst = new List<Vector3>();
-            var w = new List<float>();
-            var nrm = new List<Vector3>();
-            Fit last = default;
+            var pairs = new Pairs();
+            var perType = new int[4];
+            var typesUsed = new bool[4];
+            foreach (var t in types ?? Array.Empty<int>())
+                if (t >= 0 && t < 4) typesUsed[t] = true;
+            var last = Correspond(queryer, points, types, qt, 0, pairs, perType);
             for (var it = 0; it < iterations; it++)
             {
-                src.Clear(); dst.Clear(); w.Clear(); nrm.Clear();
-                var perType = new int[4];
-                last = Correspond(queryer, points, types, qt, 0, src, dst, w, perType, nrm);
                 ScanRegProbeLastIters = it + 1;
-                if (src.Count < Math.Max(3, minMatchesPerType))
+                if (pairs.Src.Count < 3 || Enumerable.Range(0, 4).Any(t => typesUsed[t] && perType[t] < minMatchesPerType))
                 {
                     ScanRegProbeLastBreakReason = 3;
                     break;
                 }
-                var step = RigidFit.SolveLinearized(src, dst, nrm, w);
+                var step = RigidFit.SolveLinearized(pairs.Src, pairs.Dst, pairs.Normal, pairs.W);
                 var next = step * qt;
-                if (!ScanRegProbeDisableStagnationRevert)
+                var nextPairs = new Pairs();
+                var nextPerType = new int[4];
+                var after = Correspond(queryer, points, types, next, 0, nextPairs, nextPerType);
+                // The stagnation revert keeps the last pose when a step makes the fit worse; the
+                // relaxed rule only when it loses many matches.
+                var worse = ScanRegProbeRelaxedAccept
+                    ? after.Score < last.Score - 0.05f
+                    : after.Score < last.Score - 0.005f || (after.Score <= last.Score && after.Rmse > last.Rmse * 1.02f + 0.5f);
+                if (worse && !ScanRegProbeDisableStagnationRevert)
                 {
-                    var after = Correspond(queryer, points, types, next, 0, null, null, null, null);
-                    var worse = ScanRegProbeRelaxedAccept
-                        ? after.Score < last.Score - 0.05f
-                        : after.Score < last.Score - 0.005f || (after.Score <= last.Score && after.Rmse > last.Rmse * 1.02f);
-                    if (worse)
-                    {
-                        ScanRegProbeLastBreakReason = 2;
-                        break;
-                    }
+                    ScanRegProbeLastBreakReason = 2;
+                    break;
                 }
-                qt = next;
+                (qt, last, pairs, perType) = (next, after, nextPairs, nextPerType);
                 if (step.T.Length() < stopStep && RigidFit.AngleDeg(step.Q) < stopDeg)
                 {
                     ScanRegProbeLastBreakReason = ScanRegProbeLegacyStop ? 4 : 1;
@@ -192,7 +201,7 @@ namespace DetourDance.Lidar3DSLAM
                 }
             }
             qt.computeMat();
-            var final = Correspond(queryer, points, types, qt, 0, null, null, null, null);
+            var final = last;
             var observability = final.yawLever <= 0 ? 0 : (float)(final.yawInfo / final.yawLever);
             return new ICP3DResult
             {
@@ -211,7 +220,7 @@ namespace DetourDance.Lidar3DSLAM
         public static bool TryEvaluateScanRegPoseScore(Queryer3D queryer, Vector3[] points, int[] types, QT_Transform pose,
             int maxPoints, out ScanRegPoseEvaluation evaluation)
         {
-            var fit = Correspond(queryer, points ?? Array.Empty<Vector3>(), types, pose, maxPoints, null, null, null, null);
+            var fit = Correspond(queryer, points ?? Array.Empty<Vector3>(), types, pose, maxPoints, null, null);
             evaluation = new ScanRegPoseEvaluation
             {
                 success = fit.matched > 0 && fit.matched * 10 >= fit.tested,
