@@ -154,17 +154,20 @@ namespace DetourDance.Lidar3DSLAM
                 qt.computeMat();
                 var src = new List<Vector3>();
                 var dst = new List<Vector3>();
+                var normals = new List<Vector3>();
                 var w = new List<float>();
                 foreach (var p in moving)
                 {
                     var q = qt.Transform(p);
-                    if (!target.Match(q, radius, out var foot, out _)) continue;
+                    if (!target.Match(q, radius, out var foot, out _, out var normal)) continue;
                     src.Add(q);
                     dst.Add(foot);
-                    w.Add(1f);
+                    normals.Add(normal);
+                    // Point matches off flat surfaces pull weakly: voxel means there sit on a grid.
+                    w.Add(normal == Vector3.Zero ? 0.1f : 1f);
                 }
                 if (src.Count < 6) break;
-                var step = RigidFit.Solve(src, dst, w);
+                var step = RigidFit.SolveLinearized(src, dst, normals, w);
                 qt = step * qt;
                 if (step.T.Length() < 0.5f && RigidFit.AngleDeg(step.Q) < 0.01f && radius <= o.MatchVoxelSize) break;
             }
@@ -191,13 +194,14 @@ namespace DetourDance.Lidar3DSLAM
             }
 
             // The nearest reference point, or its foot on the local plane where there is one.
-            public bool Match(Vector3 q, float radius, out Vector3 foot, out float residual)
+            public bool Match(Vector3 q, float radius, out Vector3 foot, out float residual, out Vector3 n)
             {
                 var i = Grid.Nearest(q, radius, out var d);
                 foot = q;
                 residual = d;
+                n = Vector3.Zero;
                 if (i < 0) return false;
-                var n = normals[i];
+                n = normals[i];
                 if (n == Vector3.Zero)
                 {
                     foot = Grid.Points[i];
@@ -220,7 +224,7 @@ namespace DetourDance.Lidar3DSLAM
                 foreach (var p in moving)
                 {
                     r.tested++;
-                    if (!Match(qt.Transform(p), matchDistance, out _, out var res)) continue;
+                    if (!Match(qt.Transform(p), matchDistance, out _, out var res, out _)) continue;
                     matched++;
                     sum += res * res;
                     if (res <= inlierDistance) r.inliers++;

@@ -1,6 +1,6 @@
 // Part of the stand-in for DetourDance's 3D registration, written for this project from its
-// callers: the weighted rigid fit (Horn's closed form) and the voxel grid that the coarse
-// registration and the scan registration share.
+// callers: the linearised point-to-plane step and the voxel grid that the coarse registration,
+// the scan registration and the semantic labelling share.
 using System.Numerics;
 using DetourCore.Algorithms;
 
@@ -8,47 +8,6 @@ namespace DetourDance.Lidar3DSLAM
 {
     internal static class RigidFit
     {
-        // The rotation and translation that best move src[i] onto dst[i], weighted.
-        public static QT_Transform Solve(IReadOnlyList<Vector3> src, IReadOnlyList<Vector3> dst, IReadOnlyList<float> w)
-        {
-            double sw = 0;
-            var cs = Vector3.Zero;
-            var cd = Vector3.Zero;
-            for (var i = 0; i < src.Count; i++)
-            {
-                sw += w[i];
-                cs += src[i] * w[i];
-                cd += dst[i] * w[i];
-            }
-            if (sw <= 0) return QT_Transform.Zero;
-            cs /= (float)sw;
-            cd /= (float)sw;
-            var s = new double[3, 3];
-            for (var i = 0; i < src.Count; i++)
-            {
-                var a = src[i] - cs;
-                var b = dst[i] - cd;
-                double[] av = { a.X, a.Y, a.Z }, bv = { b.X, b.Y, b.Z };
-                for (var r = 0; r < 3; r++)
-                    for (var c = 0; c < 3; c++)
-                        s[r, c] += w[i] * av[r] * bv[c];
-            }
-            var n = new double[4, 4];
-            n[0, 0] = s[0, 0] + s[1, 1] + s[2, 2];
-            n[0, 1] = n[1, 0] = s[1, 2] - s[2, 1];
-            n[0, 2] = n[2, 0] = s[2, 0] - s[0, 2];
-            n[0, 3] = n[3, 0] = s[0, 1] - s[1, 0];
-            n[1, 1] = s[0, 0] - s[1, 1] - s[2, 2];
-            n[1, 2] = n[2, 1] = s[0, 1] + s[1, 0];
-            n[1, 3] = n[3, 1] = s[2, 0] + s[0, 2];
-            n[2, 2] = -s[0, 0] + s[1, 1] - s[2, 2];
-            n[2, 3] = n[3, 2] = s[1, 2] + s[2, 1];
-            n[3, 3] = -s[0, 0] - s[1, 1] + s[2, 2];
-            var v = LargestEigenvector4(n);
-            var q = Quaternion.Normalize(new Quaternion((float)v[1], (float)v[2], (float)v[3], (float)v[0]));
-            return QT_Transform.Create(q, cd - Vector3.Transform(cs, q));
-        }
-
         // One Gauss-Newton step of point-to-plane alignment: pairs with a normal count along it,
         // pairs without one count along all three axes.
         public static QT_Transform SolveLinearized(IReadOnlyList<Vector3> src, IReadOnlyList<Vector3> dst, IReadOnlyList<Vector3> normals, IReadOnlyList<float> w)
@@ -112,57 +71,6 @@ namespace DetourDance.Lidar3DSLAM
                 x[r] /= m[r, r];
             }
             return x;
-        }
-
-        // Jacobi sweeps on a symmetric 4x4 matrix.
-        private static double[] LargestEigenvector4(double[,] a)
-        {
-            var m = (double[,])a.Clone();
-            var v = new double[4, 4];
-            for (var i = 0; i < 4; i++) v[i, i] = 1;
-            for (var sweep = 0; sweep < 50; sweep++)
-            {
-                double off = 0;
-                for (var p = 0; p < 4; p++)
-                    for (var q = p + 1; q < 4; q++)
-                        off += m[p, q] * m[p, q];
-                if (off < 1e-20) break;
-                for (var p = 0; p < 4; p++)
-                    for (var q = p + 1; q < 4; q++)
-                    {
-                        if (Math.Abs(m[p, q]) < 1e-30) continue;
-                        var theta = (m[q, q] - m[p, p]) / (2 * m[p, q]);
-                        var t = Math.Sign(theta) / (Math.Abs(theta) + Math.Sqrt(theta * theta + 1));
-                        if (theta == 0) t = 1;
-                        var c = 1 / Math.Sqrt(t * t + 1);
-                        var sn = t * c;
-                        for (var k = 0; k < 4; k++)
-                        {
-                            var mkp = m[k, p];
-                            var mkq = m[k, q];
-                            m[k, p] = c * mkp - sn * mkq;
-                            m[k, q] = sn * mkp + c * mkq;
-                        }
-                        for (var k = 0; k < 4; k++)
-                        {
-                            var mpk = m[p, k];
-                            var mqk = m[q, k];
-                            m[p, k] = c * mpk - sn * mqk;
-                            m[q, k] = sn * mpk + c * mqk;
-                        }
-                        for (var k = 0; k < 4; k++)
-                        {
-                            var vkp = v[k, p];
-                            var vkq = v[k, q];
-                            v[k, p] = c * vkp - sn * vkq;
-                            v[k, q] = sn * vkp + c * vkq;
-                        }
-                    }
-            }
-            var best = 0;
-            for (var i = 1; i < 4; i++)
-                if (m[i, i] > m[best, best]) best = i;
-            return new[] { v[0, best], v[1, best], v[2, best], v[3, best] };
         }
 
         public static float AngleDeg(Quaternion q)

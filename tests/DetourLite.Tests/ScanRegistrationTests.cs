@@ -31,7 +31,7 @@ public class ScanRegistrationTests
         var rows = Regex.Matches(output, @"^\s+([\d.]+) \|.*n15-noStag (-?\d+) %", RegexOptions.Multiline);
         Assert.Equal(7, rows.Count);
         foreach (Match m in rows.Where(m => D(m.Groups[1].Value) >= 1))
-            Assert.InRange(int.Parse(m.Groups[2].Value), 85, 115);
+            Assert.InRange(int.Parse(m.Groups[2].Value), 90, 110);
     }
 
     [Fact]
