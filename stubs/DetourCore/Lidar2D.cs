@@ -10,6 +10,29 @@ using DetourCore.CartDefinition.LayoutDefinition;
 
 namespace DetourCore.CartDefinition.Lidar
 {
+    public struct RawLidar
+    {
+        public float th; // degrees
+        public float d;  // mm
+    }
+
+    // A 2D scan: raw holds (angle deg, distance mm) per point, original the same points as X, Y in mm.
+    public class LidarFrame
+    {
+        /// <summary>The lidar's scan counter, or the 3D frame's tick for a projected scan.</summary>
+        public long tick;
+        public RawLidar[] raw;
+        /// <summary>Points in the lidar frame (mm): d cos th, d sin th of the raw points with d > 0.</summary>
+        public Vector2[] original;
+        public Vector2[] corrected;
+        public Vector2[] originalReflex;
+        public Vector2[] correctedReflex;
+        /// <summary>World pose the frame was computed at (set on computed frames only).</summary>
+        public float x, y, th;
+        /// <summary>G.watch.TimeStampMillis at capture.</summary>
+        public long st_time;
+    }
+
     public class Lidar2D : Component
     {
         public string scanFile = "scans.txt";
@@ -17,26 +40,6 @@ namespace DetourCore.CartDefinition.Lidar
         public bool cycle = true;
 
         public Lidar2D() { status = new Lidar2DStat(); }
-
-        public struct RawLidar
-        {
-            public float th; // degrees
-            public float d;  // mm
-        }
-
-        public class LidarFrame
-        {
-            public RawLidar[] raw;
-            /// <summary>Points in the lidar frame (mm): d cos th, d sin th of the raw points with d > 0.</summary>
-            public Vector2[] original;
-            public Vector2[] corrected;
-            public Vector2[] originalReflex;
-            public Vector2[] correctedReflex;
-            /// <summary>World pose the frame was computed at (set on computed frames only).</summary>
-            public float x, y, th;
-            /// <summary>G.watch.TimeStampMillis at capture.</summary>
-            public long st_time;
-        }
 
         internal void StartFileDevice()
         {
@@ -73,6 +76,7 @@ namespace DetourCore.CartDefinition.Lidar
                     original = raw.Where(p => p.d > 0).Select(p => new Vector2(
                         (float)(Math.Cos(p.th / 180.0 * Math.PI) * p.d), (float)(Math.Sin(p.th / 180.0 * Math.PI) * p.d))).ToArray(),
                     st_time = G.watch.TimeStampMillis,
+                    tick = stat.lidar_tick + 1,
                 };
                 Interlocked.Increment(ref stat.lidar_tick);
                 Thread.Sleep(Math.Max(1, interval));
@@ -108,8 +112,8 @@ namespace DetourCore.CartDefinition.Lidar
         public int lidar_tick;
         /// <summary>lidar_tick of the last scan sent by /getRawSensors.</summary>
         public int last_sent_tick2;
-        public Lidar2D.LidarFrame lastCapture;
+        public LidarFrame lastCapture;
         /// <summary>Latest frame placed by the positioning; none runs in DetourLite, so it stays null.</summary>
-        public Lidar2D.LidarFrame lastComputed;
+        public LidarFrame lastComputed;
     }
 }

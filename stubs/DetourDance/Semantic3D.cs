@@ -6,19 +6,12 @@
 using System.Diagnostics;
 using System.Numerics;
 using DetourCore.Algorithms;
+using DetourCore.CartDefinition.Lidar;
 
 namespace DetourDance.Lidar3DSLAM
 {
     // Numbered as the replay tool's SemanticLabelNames.
     public enum CloudPointLabel : byte { Unknown = 0, Noise, Dynamic, Movable, StaticRef, Ground, HorizontalPlane, VerticalStructure }
-
-    // A 2D scan for the 2D side: raw holds (angle deg, distance mm) per point, original the same points as X, Y in mm.
-    public class LidarFrame
-    {
-        public long tick;
-        public Vector2[] raw;
-        public Vector2[] original;
-    }
 
     public class Projection3DTo2DOptions
     {
@@ -221,7 +214,7 @@ namespace DetourDance.Lidar3DSLAM
             {
                 tick = tick,
                 original = pts.ToArray(),
-                raw = pts.Select(p => new Vector2(MathF.Atan2(p.Y, p.X) * 180f / MathF.PI, p.Length())).ToArray()
+                raw = pts.Select(p => new RawLidar { th = MathF.Atan2(p.Y, p.X) * 180f / MathF.PI, d = p.Length() }).ToArray()
             };
         }
     }
