@@ -39,9 +39,9 @@ public class LiveRuntimeTests
         Configuration.conf = new Configuration();
         Configuration.conf.layout.components.Add(lidar);
         var stat = (Lidar2DStat)lidar.status;
-        stat.lastCapture = new Lidar2D.LidarFrame
+        stat.lastCapture = new LidarFrame
         {
-            raw = scan.Select(p => new Lidar2D.RawLidar { th = p.th, d = p.d }).ToArray(),
+            raw = scan.Select(p => new RawLidar { th = p.th, d = p.d }).ToArray(),
             original = scan.Select(p => new System.Numerics.Vector2(
                 (float)(Math.Cos(p.th / 180 * Math.PI) * p.d), (float)(Math.Sin(p.th / 180 * Math.PI) * p.d))).ToArray(),
         };
