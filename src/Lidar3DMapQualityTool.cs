@@ -89,7 +89,7 @@ namespace DetourLite
         /// </summary>
         public static (double lambdaMin, Vector3 normal) SmallestEigen(double[] cov, out double lambdaMax, out double lambda2)
         {
-            var eig = Lidar3DReplayTool.SymmetricEigenvalues3x3(cov);
+            var eig = Lidar3DReplayTool.EigenvaluesSymmetric3x3(cov[0], cov[1], cov[2], cov[3], cov[4], cov[5]);
             lambdaMax = eig[2];
             lambda2 = eig[1];
             var normal = NullVector(cov, eig[0]);

@@ -302,7 +302,7 @@ internal static partial class Lidar3DReplayTool
     /// Closed-form trigonometric eigenvalues of a symmetric 3x3 matrix, returned in ascending
     /// order. Callers rely on index 0 being the smallest and index 2 the largest.
     /// </summary>
-    private static double[] EigenvaluesSymmetric3x3(double xx, double xy, double xz, double yy, double yz, double zz)
+    internal static double[] EigenvaluesSymmetric3x3(double xx, double xy, double xz, double yy, double yz, double zz)
     {
         static double[] Sorted(double x, double y, double z)
         {

@@ -7,7 +7,6 @@ using DetourCore.Algorithms;
 using DetourCore.Debug;
 using DetourDance;
 using DetourDance.Lidar3DSLAM;
-using static DetourCore.Algorithms.QT_Geometry3D;
 using static DetourDance.Lidar3DSLAM.Lidar3DOdometry;
 
 namespace DetourLite;

@@ -439,10 +439,4 @@ internal static partial class Lidar3DReplayTool
             randomP95Ms = M("random_localmap_p95_ms")
         };
     }
-
-    /// <summary>
-    /// Lets the map-quality tool use this class's symmetric 3x3 eigenvalue solver.
-    /// </summary>
-    internal static double[] SymmetricEigenvalues3x3(double[] cov) =>
-        EigenvaluesSymmetric3x3(cov[0], cov[1], cov[2], cov[3], cov[4], cov[5]);
 }

@@ -46,8 +46,4 @@ namespace DetourCore.Algorithms
         public static QT_Transform operator *(QT_Transform a, float fraction) =>
             Create(Quaternion.Slerp(Quaternion.Identity, a.Rotation, fraction), a.T * fraction);
     }
-
-    public static class QT_Geometry3D
-    {
-    }
 }
