@@ -92,15 +92,13 @@ namespace DetourDance.Lidar3DSLAM
             d = 0;
             var flat = Enumerable.Range(0, xyz.Length).Where(i => valid[i] && normal[i].Z > 0.8f && xyz[i].Z < -200f).ToArray();
             if (flat.Length < 30) return false;
-            var mean = Vector3.Zero;
-            foreach (int i in flat) mean += normal[i];
-            n = Vector3.Normalize(mean);
-            var fit = n;
-            // The most populated 50 mm band of heights along that normal is the first guess.
+            // The normal most of them share and the most populated 50 mm band of heights along it are the
+            // first guess; each refit takes the points whose normal agrees, not the foot of the walls.
+            var fit = flat.Select(i => normal[i]).MaxBy(a => flat.Count(j => Vector3.Dot(a, normal[j]) > 0.999f));
             float offset = (flat.GroupBy(i => (int)MathF.Floor(Vector3.Dot(fit, xyz[i]) / 50f)).OrderByDescending(g => g.Count()).First().Key + 0.5f) * 50f;
             for (int iter = 0; iter < 4; iter++)
             {
-                var near = Enumerable.Range(0, xyz.Length).Where(i => valid[i] && MathF.Abs(Vector3.Dot(fit, xyz[i]) - offset) < 100f).Select(i => xyz[i]).ToList();
+                var near = Enumerable.Range(0, xyz.Length).Where(i => valid[i] && Vector3.Dot(fit, normal[i]) > 0.8f && MathF.Abs(Vector3.Dot(fit, xyz[i]) - offset) < 100f).Select(i => xyz[i]).ToList();
                 if (near.Count < 30 || (fit = FlatNormal(near)) == Vector3.Zero) return false;
                 offset = near.Average(p => Vector3.Dot(fit, p));
             }

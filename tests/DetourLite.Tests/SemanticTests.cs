@@ -16,7 +16,7 @@ public class SemanticTests
         for (var i = 0; i < 3; i++)
         {
             var box = (new Vector3(1000, boxY[i], -800), new Vector3(1600, boxY[i] + 600, 900));
-            SyntheticFrames.WriteFrame(Path.Combine(dir, $"frame_{i:000}.lidar"), SyntheticFrames.Scan(new Vector3(-1500 + 200 * i, -300, 0), 0, 0, box), i);
+            SyntheticFrames.WriteFrame(Path.Combine(dir, $"frame_{i:000}.lidar"), SyntheticFrames.Scan(new Vector3(-1500 + 200 * i, -300, 0), 0, 0, 32, box), i);
         }
         var (_, output) = ToolRunner.Run(Lidar3DReplayTool.Run, dir, "--semantic-residual-smoke", "--verbose");
         var labelled = Regex.Matches(output, @"semantic-residual: .*?dynamic=(\d+), movable=(\d+)")

@@ -13,16 +13,16 @@ internal static class SyntheticFrames
 
     /// <summary>
     /// Points (distance mm, azimuth deg, altitude deg) of the room walls, floor and ceiling seen
-    /// by a sensor at `position` turned by `yawDeg`, 32 rings of 2 degrees, one ray a degree.
-    /// `boxes` are extra obstacles (min, max corners) inside the room.
+    /// by a sensor at `position` turned by `yawDeg`, `rings` rings 2 degrees apart about the
+    /// horizon, one ray a degree. `boxes` are extra obstacles (min, max corners) inside the room.
     /// </summary>
-    public static List<(float d, float az, float alt)> Scan(Vector3 position, float yawDeg, float tiltDeg = 0, params (Vector3 min, Vector3 max)[] boxes)
+    public static List<(float d, float az, float alt)> Scan(Vector3 position, float yawDeg, float tiltDeg = 0, int rings = 32, params (Vector3 min, Vector3 max)[] boxes)
     {
         var points = new List<(float, float, float)>();
         var q = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, yawDeg * MathF.PI / 180) * Quaternion.CreateFromAxisAngle(Vector3.UnitY, tiltDeg * MathF.PI / 180);
-        for (var ring = 0; ring < 32; ring++)
+        for (var ring = 0; ring < rings; ring++)
         {
-            var alt = -31f + ring * 2;
+            var alt = 1f - rings + ring * 2;
             for (var az = 0; az < 360; az++)
             {
                 var a = az * MathF.PI / 180;
