@@ -133,46 +133,45 @@ internal static partial class Lidar3DReplayTool
         WriteExactScaleDensityTiles(dir, name, result.MapDensityPreview);
 
     /// <summary>
-    /// One pixel is one ZSpanCellMeters cell, +Y up. Tiles are TilePixels square and named
-    /// &lt;name&gt;_x&lt;tx&gt;_y&lt;ty&gt;.png, where tile (tx, ty) starts at
-    /// (tx, ty) · TilePixels · ZSpanCellMeters metres. Empty cells stay transparent.
+    /// One pixel is one ZSpanCellMeters cell, +Y up, on white. Tiles are TilePixels square and named
+    /// &lt;name&gt;_zspan_0p2m_x&lt;tx&gt;_y&lt;ty&gt;.png, where tile (tx, ty) starts at
+    /// (tx, ty) · TilePixels · ZSpanCellMeters metres; &lt;name&gt;_tiles.csv lists each tile's
+    /// file and the world rectangle it covers.
     /// </summary>
     private static void WriteExactScaleDensityTiles(string dir, string name, IReadOnlyList<TopDownDensityPoint> cells)
     {
         const int TilePixels = 512;
         if (cells == null || cells.Count == 0) return;
         Directory.CreateDirectory(dir);
-        int maxCount = DensityReferenceCount(cells);
+        var index = new StringBuilder("file,min_x_m,min_y_m,max_x_m,max_y_m\n");
         foreach (var tile in cells.GroupBy(c => (X: (int)Math.Floor(c.XYMeters.X / ZSpanCellMeters / TilePixels), Y: (int)Math.Floor(c.XYMeters.Y / ZSpanCellMeters / TilePixels))))
         {
             using var bitmap = new Bitmap(TilePixels, TilePixels, PixelFormat.Format32bppArgb);
+            using (var g = Graphics.FromImage(bitmap)) g.Clear(Color.White);
             foreach (var c in tile)
             {
                 int px = (int)Math.Floor(c.XYMeters.X / ZSpanCellMeters) - tile.Key.X * TilePixels;
                 int py = TilePixels - 1 - ((int)Math.Floor(c.XYMeters.Y / ZSpanCellMeters) - tile.Key.Y * TilePixels);
                 if (px >= 0 && px < TilePixels && py >= 0 && py < TilePixels)
-                    bitmap.SetPixel(px, py, DensityColor(c, maxCount));
+                    bitmap.SetPixel(px, py, DensityColor(c));
             }
-            bitmap.Save(Path.Combine(dir, $"{name}_x{tile.Key.X}_y{tile.Key.Y}.png"), ImageFormat.Png);
+            string file = $"{name}_zspan_0p2m_x{tile.Key.X}_y{tile.Key.Y}.png";
+            bitmap.Save(Path.Combine(dir, file), ImageFormat.Png);
+            float side = TilePixels * ZSpanCellMeters;
+            index.AppendLine(string.Join(",", Csv(file), F(tile.Key.X * side), F(tile.Key.Y * side), F((tile.Key.X + 1) * side), F((tile.Key.Y + 1) * side)));
         }
+        File.WriteAllText(Path.Combine(dir, name + "_tiles.csv"), index.ToString());
     }
 
     /// <summary>
-    /// Walls gather many points over a tall Z range in one cell, so a cell is drawn brighter and
-    /// bluer the denser it is (against refCount) and the taller its Z span; thin, sparse cells
-    /// (floor, ceiling) stay dim.
+    /// A cell's shade from its Z span, as summary.md tells: white at 0 m, black at ZSpanBlackMeters
+    /// and above, so walls come out dark and floor or ceiling cells light.
     /// </summary>
-    private static Color DensityColor(TopDownDensityPoint cell, int refCount)
+    private static Color DensityColor(TopDownDensityPoint cell)
     {
-        float wall = Clamp01(cell.ZSpanMeters / 1.2f) * Clamp01(cell.Count / (float)Math.Max(1, refCount));
-        return Color.FromArgb(255, (int)(30 + 70 * wall), (int)(40 + 175 * wall), (int)(48 + 207 * wall));
+        int v = (int)(255 * (1 - Clamp01(cell.ZSpanMeters / ZSpanBlackMeters)));
+        return Color.FromArgb(255, v, v, v);
     }
-
-    /// <summary>
-    /// The 90th percentile of the cell counts, which a wall cell reaches.
-    /// </summary>
-    private static int DensityReferenceCount(IReadOnlyList<TopDownDensityPoint> cells) =>
-        cells.Count == 0 ? 1 : cells.Select(c => c.Count).OrderBy(c => c).ElementAt((int)(cells.Count * 0.9));
 
     /// <summary>
     /// FNV-1a over the UTF-16 code units, so a name gives the same value in every run and on every
@@ -212,8 +211,9 @@ internal static partial class Lidar3DReplayTool
         DensityCells(Read3DMapPlyPoints(filename, int.MaxValue).Select(p => (p, 1)));
 
     /// <summary>
-    /// Top-down PNG, 1200 px square, +Y up, in metres: the density cells (walls bright) and the
-    /// trajectory in green from the start (orange) to the end (red), with the name and a 1 m bar.
+    /// Top-down PNG, 1200 px square, +Y up, in metres, on white: the z-span cells (walls dark) and
+    /// the trajectory in green from the start (orange) to the end (red), with the name, metric axes
+    /// and a 1 m bar.
     /// </summary>
     private static void DrawTopDownPng(string filename, string name, IReadOnlyList<TopDownDensityPoint> cells, IReadOnlyList<Vector2> trajectory, bool includeMap, bool includeTrajectory)
     {
@@ -231,13 +231,12 @@ internal static partial class Lidar3DReplayTool
         using var bitmap = new Bitmap(1200, 1200, PixelFormat.Format32bppArgb);
         using (var g = Graphics.FromImage(bitmap))
         {
-            g.Clear(Color.Black);
+            g.Clear(Color.White);
             float cellPx = Math.Max(1f, ZSpanCellMeters * scale);
-            int maxCount = DensityReferenceCount(cells);
             foreach (var c in cells)
             {
                 var p = ToPixel(c.XYMeters);
-                using var brush = new SolidBrush(DensityColor(c, maxCount));
+                using var brush = new SolidBrush(DensityColor(c));
                 g.FillRectangle(brush, p.X - cellPx / 2, p.Y - cellPx / 2, cellPx, cellPx);
             }
             if (trajectory.Count > 0)
@@ -251,11 +250,26 @@ internal static partial class Lidar3DReplayTool
                 g.FillRectangle(end, points[^1].X - 6, points[^1].Y - 6, 12, 12);
             }
             using var font = new Font(FontFamily.GenericSansSerif, 14, FontStyle.Bold, GraphicsUnit.Pixel);
-            using var text = new SolidBrush(Color.FromArgb(214, 222, 214));
+            using var text = new SolidBrush(Color.FromArgb(40, 40, 40));
             g.DrawString(name, font, text, 12, 10);
             using var barPen = new Pen(text, 3f);
             g.DrawLine(barPen, 12, 1180, 12 + scale, 1180);
             g.DrawString("1 m", font, text, 18 + scale, 1170);
+            // Metric axes along the bottom and left of the plot, a tick and its metres every step.
+            using var axisPen = new Pen(text, 1f);
+            g.DrawLines(axisPen, new[] { new PointF(60, 60), new PointF(60, 1140), new PointF(1140, 1140) });
+            float step = new[] { 1f, 2f, 5f, 10f, 20f, 50f, 100f, 200f, 500f }.FirstOrDefault(s => s * scale >= 80, 1000f);
+            for (float v = MathF.Ceiling(minX / step) * step; v <= minX + 1080f / scale; v += step)
+            {
+                g.DrawLine(axisPen, ToPixel(new Vector2(v, minY)), ToPixel(new Vector2(v, minY)) + new SizeF(0, 6));
+                g.DrawString(F(v), font, text, ToPixel(new Vector2(v, minY)).X - 8, 1148);
+            }
+            for (float v = MathF.Ceiling(minY / step) * step; v <= minY + 1080f / scale; v += step)
+            {
+                g.DrawLine(axisPen, ToPixel(new Vector2(minX, v)), ToPixel(new Vector2(minX, v)) - new SizeF(6, 0));
+                g.DrawString(F(v), font, text, 4, ToPixel(new Vector2(minX, v)).Y - 8);
+            }
+            g.DrawString("x, y [m]", font, text, 1080, 1170);
         }
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filename)) ?? ".");
         bitmap.Save(filename, ImageFormat.Png);

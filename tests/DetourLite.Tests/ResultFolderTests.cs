@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Globalization;
 using System.Numerics;
 using System.Text.Json;
@@ -75,7 +76,17 @@ public class ResultFolderTests : IClassFixture<ExportedResultFolder>
         Assert.True(vertices > 1000, $"{vertices} map points");
         Assert.Equal(vertices, ply.Length - Array.IndexOf(ply, "end_header") - 1);
         Assert.True(File.Exists(Path.Combine(export.Root, "visuals", "turning_full_map.png")));
-        Assert.NotEmpty(Directory.GetFiles(Path.Combine(export.Root, "visuals", "zspan_0p2m"), "straight_x*.png"));
+        // Each tile in the index with the 512 px of 0.2 m it covers; shade white at 0 m of z-span
+        // (floor seen without the ceiling above it, (2.4, 1) m) to black at 5 m: the wall at y = 3.3 m
+        // spans the room's 2.8 m.
+        var zspan = Path.Combine(export.Root, "visuals", "zspan_0p2m");
+        var index = File.ReadAllLines(Path.Combine(zspan, "straight_tiles.csv"));
+        Assert.Equal("file,min_x_m,min_y_m,max_x_m,max_y_m", index[0]);
+        Assert.Contains("\"straight_zspan_0p2m_x0_y0.png\",0,0,102.4,102.4", index);
+        Assert.Contains("\"straight_zspan_0p2m_x-1_y-1.png\",-102.4,-102.4,0,0", index);
+        using var tile = new Bitmap(Path.Combine(zspan, "straight_zspan_0p2m_x0_y0.png"));
+        Assert.InRange(tile.GetPixel(12, 511 - 5).R, 245, 255);
+        Assert.InRange(tile.GetPixel(5, 511 - 16).R, 90, 135);
         Assert.Contains("\"ply\":{\"map\":\"../maps/straight_map.ply\"", File.ReadAllText(Path.Combine(export.Root, "visual3d", "manifest.js")));
     }
 
