@@ -137,6 +137,7 @@ namespace DetourLite
     let objects = [];
     let activeScene = null;
     let activeLayer = null;
+    let loadToken = 0;
 
     function resize() {
       const width = viewport.clientWidth || window.innerWidth;
@@ -282,11 +283,12 @@ namespace DetourLite
       }
     }
 
-    async function loadPly(path) {
+    async function loadPly(path, token) {
       status.textContent = `Loading ${path}`;
       const response = await fetch(encodeURI(path), { cache: 'no-store' });
       if (!response.ok) throw new Error(`${response.status} ${path}`);
       const text = await response.text();
+      if (token !== loadToken) return null;
       const lines = text.split(/\r?\n/);
       let headerEnd = -1;
       let vertexCount = 0;
@@ -354,6 +356,7 @@ namespace DetourLite
     }
 
     async function loadActiveLayer() {
+      const token = ++loadToken;
       clearObjects();
       const sceneData = data.scenes[Number(sequenceSelect.value)];
       const layerDef = layerDefs.find(def => def.key === layerSelect.value);
@@ -368,13 +371,14 @@ namespace DetourLite
       try {
         for (const key of layerDef.ply) {
           const path = sceneData.ply[key];
-          if (path) await loadPly(path);
+          if (path) await loadPly(path, token);
         }
+        if (token !== loadToken) return;
         if (layerDef.trajectory) addTrajectory(sceneData);
         fitView();
         status.textContent = `${sceneData.name} / ${layerDef.label}`;
       } catch (err) {
-        status.textContent = `Load failed: ${err.message}`;
+        if (token === loadToken) status.textContent = `Load failed: ${err.message}`;
       }
     }
 

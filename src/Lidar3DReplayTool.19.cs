@@ -207,9 +207,9 @@ internal static partial class Lidar3DReplayTool
         {
             N++;
             Sx += p.X; Sy += p.Y; Sz += p.Z;
-            Sxx += p.X * p.X; Sxy += p.X * p.Y; Sxz += p.X * p.Z;
-            Syy += p.Y * p.Y; Syz += p.Y * p.Z;
-            Szz += p.Z * p.Z;
+            Sxx += (double)p.X * p.X; Sxy += (double)p.X * p.Y; Sxz += (double)p.X * p.Z;
+            Syy += (double)p.Y * p.Y; Syz += (double)p.Y * p.Z;
+            Szz += (double)p.Z * p.Z;
         }
     }
 

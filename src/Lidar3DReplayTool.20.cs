@@ -28,7 +28,7 @@ namespace DetourLite
             public Vector3[] sampled;
         }
 
-        internal static List<Lidar3DReplayTool.TopDownDensityPoint> BuildTopDownWindowDensityMap(IReadOnlyList<PoseRecord> windowPoses, float? groundZ)
+        private static List<Lidar3DReplayTool.TopDownDensityPoint> BuildTopDownWindowDensityMap(IReadOnlyList<PoseRecord> windowPoses, float? groundZ)
         {
             const float cellSize = 0.25f;
             const int maxCells = 120000;

@@ -287,7 +287,7 @@ internal static partial class Lidar3DReplayTool
         }
         // The factory is called only after every pose gate has passed.
         Vector3[]? localmap = recentLocalmapFactory();
-        if (localmap.Length < 1600)
+        if (localmap == null || localmap.Length < 1600)
         {
             return false;
         }

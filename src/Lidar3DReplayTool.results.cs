@@ -19,11 +19,17 @@ internal static partial class Lidar3DReplayTool
 
     /// <summary>
     /// Loads a frame as XYZ with, for each kept point, its sweep progression (0 at the first raw
-    /// point, 1 at the last), which is what DeskewPoints needs beside the points.
+    /// point, 1 at the last), which is what DeskewPoints needs beside the points. The file read and
+    /// the conversion are timed into the given lists.
     /// </summary>
-    private static (Vector3[] Points, float[] Progression) LoadPreviewWithIntensities(string file)
+    private static (Vector3[] Points, float[] Progression) LoadPreviewWithIntensities(string file, List<double>? loadTimes = null, List<double>? preprocessTimes = null)
     {
-        ToXyzWithProgression(LoadLidarFrame(file).points, 10f, out var xyz, out var progression);
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var frame = LoadLidarFrame(file);
+        loadTimes?.Add(sw.Elapsed.TotalMilliseconds);
+        sw.Restart();
+        ToXyzWithProgression(frame.points, 10f, out var xyz, out var progression);
+        preprocessTimes?.Add(sw.Elapsed.TotalMilliseconds);
         return (xyz, progression);
     }
 
