@@ -205,29 +205,32 @@ namespace DetourLite
                 g.DrawString(des, SystemFonts.DefaultFont, Brushes.White, 10, 30);
             }
 
-            foreach (var p in DetourLiteMain.Painters.ToArray())
+            try
             {
-                p.Value.centerX = centerX;
-                p.Value.centerY = centerY;
-                p.Value.scale = scale;
-                p.Value.paintH = paintH;
-                p.Value.paintW = paintW;
-
-                foreach (var a in p.Value.ga.ToArray())
+                foreach (var p in DetourLiteMain.Painters.ToArray())
                 {
-                    a(g);
-                }
-            }
+                    p.Value.centerX = centerX;
+                    p.Value.centerY = centerY;
+                    p.Value.scale = scale;
+                    p.Value.paintH = paintH;
+                    p.Value.paintW = paintW;
 
-            if (DateTime.Now.Second != lastsec)
-            {
-                lastsec = DateTime.Now.Second;
-                lastFps = fps;
-                fps = 0;
+                    foreach (var a in p.Value.ga.ToArray())
+                    {
+                        a(g);
+                    }
+                }
+
+                if (DateTime.Now.Second != lastsec)
+                {
+                    lastsec = DateTime.Now.Second;
+                    lastFps = fps;
+                    fps = 0;
+                }
+                else fps++;
+                g.DrawString($"FPS:{lastFps}, i{G.StartTime:yyyy-MM-dd/HH:mm:ss}({(DateTime.Now - G.StartTime).TotalSeconds:0}s)", SystemFonts.DefaultFont, Brushes.White, 10, 10);
             }
-            else fps++;
-            g.DrawString($"FPS:{lastFps}, i{G.StartTime:yyyy-MM-dd/HH:mm:ss}({(DateTime.Now - G.StartTime).TotalSeconds:0}s)", SystemFonts.DefaultFont, Brushes.White, 10, 10);
-            Monitor.Exit(D.inst);
+            finally { Monitor.Exit(D.inst); }
         }
         /// <summary>
         /// Software version of PaintWorkSpace, in the same layer order. It releases the monitor in
@@ -651,7 +654,7 @@ namespace DetourLite
                 if (pos is DetourCore.LocatorTypes.LidarMapSettings settings)
                 {
                     LidarMap lmap = (LidarMap)settings.GetInstance();
-                    var pen = new Pen(Color.Orange, 3);
+                    using var pen = new Pen(Color.Orange, 3);
                     // Reflector markers are drawn only when the map has Reflexes and
                     // regReflexOnHardCase is set.
                     if (lmap.Reflexes != null && lmap.settings.regReflexOnHardCase)
@@ -906,9 +909,11 @@ namespace DetourLite
             {
                 {
                     var source = (DetourCore.LocatorTypes.GroundTexMap)pos.GetInstance();
-                    // These markers are drawn for every keyframe whatever ui_show says, and the
-                    // points are read without taking source.sync.
-                    foreach (var pt in source.points.Values)
+                    // These markers are drawn for every keyframe whatever ui_show says, from a
+                    // copy of the points taken under source.sync.
+                    GroundTexKeyframe[] pts;
+                    lock (source.sync) pts = source.points.Values.ToArray();
+                    foreach (var pt in pts)
                     {
                         float tx = (pt.x - centerX) * scale;
                         float ty = -(pt.y - centerY) * scale;
@@ -991,8 +996,8 @@ namespace DetourLite
         /// </summary>
         private void drawTagMap(Graphics g)
         {
-            AdjustableArrowCap st = new AdjustableArrowCap(3, 3, true);
-            var tagpen = new Pen(Color.Wheat, 1);
+            using AdjustableArrowCap st = new AdjustableArrowCap(3, 3, true);
+            using var tagpen = new Pen(Color.Wheat, 1);
             tagpen.CustomEndCap = st;
             foreach (var pos in DetourCore.Configuration.conf.positioning.OfType<TagMapSettings>())
             {
@@ -1203,8 +1208,8 @@ namespace DetourLite
 
                 poly(g, Pens.White, points);
 
-                AdjustableArrowCap st = new AdjustableArrowCap(6, 6, true);
-                var startpen = new Pen(Color.Red, 4);
+                using AdjustableArrowCap st = new AdjustableArrowCap(6, 6, true);
+                using var startpen = new Pen(Color.Red, 4);
                 startpen.CustomEndCap = st;
 
                 // The arrow and ring are drawn only when the cart centre is inside the view; the
@@ -1691,7 +1696,9 @@ namespace DetourLite
             foreach (var pos in DetourCore.Configuration.conf.positioning.OfType<GroundTexMapSettings>())
             {
                 var source = (DetourCore.LocatorTypes.GroundTexMap)pos.GetInstance();
-                foreach (var pt in source.points.Values)
+                GroundTexKeyframe[] pts;
+                lock (source.sync) pts = source.points.Values.ToArray();
+                foreach (var pt in pts)
                 {
                     float tx = (pt.x - centerX) * scale;
                     float ty = -(pt.y - centerY) * scale;
@@ -1728,7 +1735,7 @@ namespace DetourLite
                 // end point.
                 actions.Add(g =>
                 {
-                    var pen = new Pen(color, width);
+                    using var pen = new Pen(color, width);
                     // Same world-to-screen mapping as the host painter, with y flipped about the
                     // screen centre.
                     float sx1 = paintW / 2 + x1 * scale - centerX * scale - 1;
@@ -1746,7 +1753,8 @@ namespace DetourLite
                 actions.Add(g =>
                 {
                     // A 5 px circle, offset by -2 so that it centres on the point.
-                    g.DrawEllipse(new Pen(pen, w), paintW / 2 + x1 * scale - centerX * scale - 2, paintH / 2 - y1 * scale + centerY * scale - 2, 5, 5);
+                    using var dotPen = new Pen(pen, w);
+                    g.DrawEllipse(dotPen, paintW / 2 + x1 * scale - centerX * scale - 2, paintH / 2 - y1 * scale + centerY * scale - 2, 5, 5);
                 });
             }
 
@@ -1754,7 +1762,8 @@ namespace DetourLite
             {
                 actions.Add(g =>
                 {
-                    g.DrawString(str, SystemFonts.DefaultFont, new SolidBrush(color), paintW / 2 + x1 * scale - centerX * scale - 1, paintH / 2 - y1 * scale + centerY * scale - 1);
+                    using var brush = new SolidBrush(color);
+                    g.DrawString(str, SystemFonts.DefaultFont, brush, paintW / 2 + x1 * scale - centerX * scale - 1, paintH / 2 - y1 * scale + centerY * scale - 1);
                 });
             }
 
@@ -1764,7 +1773,8 @@ namespace DetourLite
                 {
                     // x1, y1 is the ellipse centre and w, h its size in world units. The top-left
                     // corner uses y1 + h / 2 because y is flipped.
-                    g.DrawEllipse(new Pen(color, 1), paintW / 2 + (x1 - w / 2) * scale - centerX * scale, paintH / 2 - (y1 + h / 2) * scale + centerY * scale, w * scale, h * scale);
+                    using var pen = new Pen(color, 1);
+                    g.DrawEllipse(pen, paintW / 2 + (x1 - w / 2) * scale - centerX * scale, paintH / 2 - (y1 + h / 2) * scale + centerY * scale, w * scale, h * scale);
                 });
             }
 

@@ -104,4 +104,23 @@ public class LiveRuntimeTests
                 if (image.GetPixel(x, y) is { R: > 120, G: > 120, B: > 120 }) white++;
         Assert.True(white > 150, $"only {white} white text pixels");
     }
+
+    [Fact]
+    public void PaintWorkSpace_FailingOverlayReleasesTheMonitor()
+    {
+        Configuration.conf = new Configuration();
+        DetourLiteMain.Painters.Clear();
+        ((RemotePainter)DetourLiteMain.CreatePainter("plugin")).ga.Add(_ => throw new InvalidOperationException("overlay"));
+        using var bitmap = new Bitmap(256, 256);
+        using var g = Graphics.FromImage(bitmap);
+
+        Assert.Throws<InvalidOperationException>(() => new WorkspacePainter().PaintWorkSpace(g, 256, 256));
+
+        var free = false;
+        var other = new Thread(() => { free = Monitor.TryEnter(D.inst, 1000); if (free) Monitor.Exit(D.inst); });
+        other.Start();
+        other.Join();
+        if (Monitor.IsEntered(D.inst)) Monitor.Exit(D.inst);
+        Assert.True(free, "a paint whose overlay threw still holds D.inst");
+    }
 }
