@@ -224,12 +224,12 @@ internal static partial class Lidar3DReplayTool
         {
             var t = keyframes[i - 1];
             var c = keyframes[i];
-            var path = c.QT.Solve(t.QT);
-            path.computeMat();
+            var relative = c.QT.Solve(t.QT);
+            relative.computeMat();
             var pair = Lidar3DMap.CreatePersistedRegPair3D();
             pair.template = t;
             pair.compared = c;
-            pair.qt = path;
+            pair.qt = relative;
             // Score 1 and stable are fixed, because these pairs are taken from the trajectory
             // rather than measured by registration.
             pair.score = 1f;
