@@ -29,7 +29,6 @@ internal static partial class Lidar3DReplayTool
         int totalLocalmap = results.Sum(r => r.LocalmapComparisons);
         int totalSelfTune = results.Sum(r => r.LocalmapSelfComparisons);
         int totalScanLocalmap = results.Sum(r => r.ScanToLocalmapComparisons);
-        int totalRandomLocalmapStateful = results.Sum(r => r.RandomLocalmapComparisons);
         // Only sequences with quality voxels count toward this average, and each counts once
         // whatever its size. If no sequence qualifies, the average is 0.
         SequenceResult[] selfTuneRows = results.Where(r => r.LocalmapSelfQualityVoxels > 0).ToArray();
@@ -127,7 +126,7 @@ internal static partial class Lidar3DReplayTool
         // Sequential localmap uses its own total rather than totalLocalmap's namesake in the
         // metric table, though both sum LocalmapComparisons.
         sb.AppendLine($"| Localmap-to-localmap sequential | {totalLocalmap} | {F(totalLocalmap == 0 ? 0.0 : results.Sum(r => r.LocalmapAvgMs * r.LocalmapComparisons) / totalLocalmap)} | {F(results.Where(r => r.LocalmapComparisons > 0).Select(r => r.LocalmapP95Ms).DefaultIfEmpty(0.0).Max())} | {F(options.LocalmapLatencyThresholdMs)} | build/coarse/fine total |");
-        sb.AppendLine($"| Localmap-to-localmap random/distant | {totalRandomLocalmapStateful} | {F(totalRandomLocalmapStateful == 0 ? 0.0 : results.Sum(r => r.RandomLocalmapAvgMs * r.RandomLocalmapComparisons) / totalRandomLocalmapStateful)} | {F(results.Where(r => r.RandomLocalmapComparisons > 0).Select(r => r.RandomLocalmapP95Ms).DefaultIfEmpty(0.0).Max())} | {F(options.RandomLocalmapLatencyThresholdMs)} | random init orientation/translation |");
+        sb.AppendLine($"| Localmap-to-localmap random/distant | {totalRandomLocalmap} | {F(totalRandomLocalmap == 0 ? 0.0 : results.Sum(r => r.RandomLocalmapAvgMs * r.RandomLocalmapComparisons) / totalRandomLocalmap)} | {F(results.Where(r => r.RandomLocalmapComparisons > 0).Select(r => r.RandomLocalmapP95Ms).DefaultIfEmpty(0.0).Max())} | {F(options.RandomLocalmapLatencyThresholdMs)} | random init orientation/translation |");
         sb.AppendLine();
         sb.AppendLine("## Sequences");
         sb.AppendLine();
