@@ -11,7 +11,7 @@ internal static partial class Lidar3DReplayTool
     /// <summary>
     /// Decides whether the yaw of an accepted scan-match step should be held at zero. It returns
     /// true only with a non-empty reason. It returns false to keep the yaw, and then reason stays
-    /// empty and countAsFallback stays false. The branches after 227 are ordered, and the first
+    /// empty and countAsFallback stays false. The branches are ordered, and the first
     /// match wins.
     /// </summary>
     private static bool TrySuppressUnobservedExportYaw(
@@ -38,13 +38,11 @@ internal static partial class Lidar3DReplayTool
         step.computeMat();
         predicted.computeMat();
         var yawDegrees = YawDegrees(step);
-        // yawAbs keeps its sign despite its name. absYaw on the next line is the magnitude, and
-        // the sign is only used for the continuation test.
-        var yawAbs = NormalizeDegrees(yawDegrees);
-        var absYaw = Math.Abs(yawAbs);
+        var signedYaw = NormalizeDegrees(yawDegrees);
+        var absYaw = Math.Abs(signedYaw);
         var xyStep = new Vector2(step.T.X, step.T.Y).Length();
         var predictedYaw = NormalizeDegrees(YawDegrees(predicted));
-        var yawPredDiff = Math.Abs(NormalizeDegrees(yawAbs - predictedYaw));
+        var yawPredDiff = Math.Abs(NormalizeDegrees(signedYaw - predictedYaw));
         var predictedAbsYaw = Math.Abs(predictedYaw);
         var predictedDiffFromRaw = (step.T - predicted.T).Length();
         // This counts as continuation only when both the measured and predicted yaw are at least
@@ -52,7 +50,7 @@ internal static partial class Lidar3DReplayTool
         // here.
         var yawContinuationAfterPrediction = predictedAbsYaw >= 0.12 &&
                                              absYaw >= 0.12 &&
-                                             Math.Sign(yawAbs) == Math.Sign(predictedYaw);
+                                             Math.Sign(signedYaw) == Math.Sign(predictedYaw);
         // A continuation run below 4 is "transient", and below 8 is "sustained". A transient run
         // is therefore always sustained too.
         var yawTransientContinuationAfterPrediction = yawContinuationAfterPrediction &&
@@ -92,12 +90,12 @@ internal static partial class Lidar3DReplayTool
                                   xyStep >= 420f &&
                                   xyStep < 2600f &&
                                   score < 0.82f;
-        var extremeHighScoreTinyYawCandidate = absYaw > 0.04 &&
-                                              absYaw < 0.18 &&
-                                              xyStep >= 420f &&
-                                              xyStep < 2600f &&
-                                              score < 0.45f &&
-                                              evidence.correspondenceCount < 700;
+        var veryLowScoreTinyYawCandidate = absYaw > 0.04 &&
+                                          absYaw < 0.18 &&
+                                          xyStep >= 420f &&
+                                          xyStep < 2600f &&
+                                          score < 0.45f &&
+                                          evidence.correspondenceCount < 700;
         var lowConfidenceTinyYawCandidate = absYaw > 0.04 &&
                                           absYaw < 0.18 &&
                                           xyStep >= 420f &&
@@ -173,7 +171,7 @@ internal static partial class Lidar3DReplayTool
         {
             zeroYawEquivalenceChecked = true;
             // A failed evaluation counts as not equivalent, and because zeroYawEquivalenceChecked
-            // stays true, the check at 176 then keeps the yaw rather than suppressing it.
+            // stays true, the check below then keeps the yaw rather than suppressing it.
             if (!TryEvaluateZeroYawEquivalence(
                     queryer,
                     points,
@@ -224,17 +222,17 @@ internal static partial class Lidar3DReplayTool
                                          !(yawContinuationAfterPrediction && yawContinuationRun < 4);
         // A large yaw that continues the predicted turn, with strong evidence and from the second
         // step of the run onward, is kept as a real turn.
-        var suspiciousPredictionContinuationYaw = absYaw >= 0.35 &&
-                                                  absYaw <= 1.65 &&
-                                                  xyStep >= 45f &&
-                                                  xyStep < 260f &&
-                                                  !(yawContinuationAfterPrediction && yawContinuationRun < 2) &&
-                                                  strongLargeYawObservability &&
-                                                  yawContinuationAfterPrediction &&
-                                                  yawPredDiff <= Math.Max(0.75, predictedAbsYaw * 2.25 + 0.18) &&
-                                                  !yawWeakObservability &&
-                                                  !lowerSmallStepYawConfidence &&
-                                                  (!zeroYawEquivalenceChecked || !zeroYawEquivalent);
+        var supportedPredictionContinuationYaw = absYaw >= 0.35 &&
+                                                 absYaw <= 1.65 &&
+                                                 xyStep >= 45f &&
+                                                 xyStep < 260f &&
+                                                 !(yawContinuationAfterPrediction && yawContinuationRun < 2) &&
+                                                 strongLargeYawObservability &&
+                                                 yawContinuationAfterPrediction &&
+                                                 yawPredDiff <= Math.Max(0.75, predictedAbsYaw * 2.25 + 0.18) &&
+                                                 !yawWeakObservability &&
+                                                 !lowerSmallStepYawConfidence &&
+                                                 (!zeroYawEquivalenceChecked || !zeroYawEquivalent);
         // Below 0.006 deg this is false. Long steps (xy ≥ 420) need a lower score and fewer
         // correspondences to keep their yaw than short ones.
         var transientThresholds = absYaw >= 0.006 ?
@@ -253,7 +251,7 @@ internal static partial class Lidar3DReplayTool
                                                 !yawWeakObservability;
         // These keep-yaw tests run before every stabilizing branch, so good-evidence yaw always
         // wins over the suppression rules below.
-        if (transientThresholds || mediumToHighScoreTransientThresholds || suspiciousPredictionContinuationYaw)
+        if (transientThresholds || mediumToHighScoreTransientThresholds || supportedPredictionContinuationYaw)
             return false;
 
         if (lowerSmallStepYawConfidence)
@@ -327,7 +325,7 @@ internal static partial class Lidar3DReplayTool
             countAsFallback = true;
             return true;
         }
-        if (extremeHighScoreTinyYawCandidate || lowConfidenceTinyYawCandidate)
+        if (veryLowScoreTinyYawCandidate || lowConfidenceTinyYawCandidate)
         {
             reason = $"weak long-step yaw stabilized yaw={absYaw:0.000}deg xy={xyStep:0.0} score={score:0.000} yawObs={evidence.yawObservability:0.000} corr={evidence.correspondenceCount} lowConf={(lowConfidenceTinyYawCandidate ? 1 : 0)}" +
                      (zeroYawEquivalenceChecked ? $" zeroEq={(zeroYawEquivalent ? 1 : 0)} eval={acceptedYawEval.score:0.000}/{zeroYawEval.score:0.000} rmse={acceptedYawEval.rmse:0.0}/{zeroYawEval.rmse:0.0}" : " zeroEq=not-evaluated");
@@ -544,14 +542,14 @@ internal static partial class Lidar3DReplayTool
         step.computeMat();
         var yawAbs = Math.Abs(NormalizeDegrees(YawDegrees(step)));
         var xyStep = new Vector2(step.T.X, step.T.Y).Length();
-        var weakHighScoreYaw = yawAbs >= 0.18 &&
-                               xyStep < 220f &&
-                               score < 0.62f &&
-                               evidence.correspondenceCount < 900;
+        var weakLowScoreYaw = yawAbs >= 0.18 &&
+                              xyStep < 220f &&
+                              score < 0.62f &&
+                              evidence.correspondenceCount < 900;
         var weakShortStepHighYaw = yawAbs >= 0.80 &&
                                    xyStep < 90f &&
                                    score < 0.72f;
-        if (!weakHighScoreYaw && !weakShortStepHighYaw)
+        if (!weakLowScoreYaw && !weakShortStepHighYaw)
             return false;
 
         var localmap = recentLocalmapFactory();
