@@ -43,7 +43,6 @@ internal static partial class Lidar3DReplayTool
         Vector2 previousDelta = new Vector2(previousWorldDelta.X, previousWorldDelta.Y);
         float deltaLength = delta.Length();
         float previousLength = previousDelta.Length();
-        const float verticalSpanCellMeters = ZSpanCellMeters;
         // Planar steps under 1 are never adjusted, which also keeps the divisions by deltaLength
         // below away from zero.
         if (deltaLength < 1f)
@@ -84,7 +83,7 @@ internal static partial class Lidar3DReplayTool
             && previousLength >= 260f && previousLength < 1300f
             && deltaLength > previousLength + Math.Max(180f, previousLength * 0.18f)
             && forward > previousLength * 0.6f
-            && lateral > Math.Max(150f, previousLength * verticalSpanCellMeters)
+            && lateral > Math.Max(150f, previousLength * 0.2f)
             && cos < 0.975f;
         bool balancedLateralDirectionKink =
             yawStable && directional && score < 0.66f
@@ -99,7 +98,7 @@ internal static partial class Lidar3DReplayTool
             && Math.Max(deltaLength, previousLength) < 85f
             && ((cos < 0.35f && score < 0.86f)
                 || (Math.Abs(deltaLength - previousLength) > Math.Max(18f, previousLength * 0.55f) && score < 0.86f));
-        bool almostNoBackwardResidualDirectionJump =
+        bool sharpDirectionKink =
             directional
             && cos < 0.10f
             && Math.Max(deltaLength, previousLength) < 260f
@@ -118,7 +117,7 @@ internal static partial class Lidar3DReplayTool
                 (score < 0.60f
                 && previousLength >= 1000f
                 && lateral > Math.Max(180f, previousLength * 0.08f)));
-        bool movingLowSupportAccelerationJump = yawStable && directional
+        bool veryLowSupportDecelerationJump = yawStable && directional
             && score < 0.45f
             && previousLength >= 220f
             && deltaLength < previousLength - Math.Max(150f, previousLength * 0.25f)
@@ -165,7 +164,7 @@ internal static partial class Lidar3DReplayTool
         {
             shortReverse = false;
             shortOrthogonalOrMisaligned = false;
-            almostNoBackwardResidualDirectionJump = false;
+            sharpDirectionKink = false;
             nearStaticBurst = false;
         }
 
@@ -185,8 +184,8 @@ internal static partial class Lidar3DReplayTool
             && lateral < Math.Max(520f, previousLength * 0.32f)
             && Math.Abs(deltaLength - previousLength) < Math.Max(460f, previousLength * 0.28f);
         if (!jump && !isolatedJump && !nearStaticBurst && !accelerationJump && !movingAccelerationJump && !highSpeedAccelerationJump
-            && !shortReverse && !shortOrthogonalOrMisaligned && !directionKink && !modestDirectionKink && !balancedLateralDirectionKink && !almostNoBackwardResidualDirectionJump && !modestLowSupportDirectionJump
-            && !movingLowSupportAccelerationJump
+            && !shortReverse && !shortOrthogonalOrMisaligned && !directionKink && !modestDirectionKink && !balancedLateralDirectionKink && !sharpDirectionKink && !modestLowSupportDirectionJump
+            && !veryLowSupportDecelerationJump
             && !movingLowSupportDecelerationJump
             && !highSpeedDecelerationJump
             && !directionalSpeedJump
@@ -198,7 +197,7 @@ internal static partial class Lidar3DReplayTool
 
         Vector3 predictedDelta;
         // The capping branch wins over every damping branch. directionKink alone does not enter
-        // here and is only blended at 204 when a cap flag is also set.
+        // here and is only blended below when a cap flag is also set.
         if (jump || isolatedJump || nearStaticBurst || accelerationJump || movingAccelerationJump || highSpeedAccelerationJump || modestDirectionKink)
         {
             // The first matching flag picks the cap. Examples: jump with previous 20 gives max(35,
@@ -236,8 +235,7 @@ internal static partial class Lidar3DReplayTool
         }
         else
         {
-            bool longJerk = directionalSpeedJump;
-            if (longJerk)
+            if (directionalSpeedJump)
             {
                 const float maxForwardPullback = 55f;
                 // The length change is clamped to ±max(55, 2.5% of previous) along the previous
@@ -298,7 +296,7 @@ internal static partial class Lidar3DReplayTool
                         preservedWeight = 1f;
                         predictedDelta = preservedDelta;
                     }
-                    reason = $"world motion damped score={score:0.000} xy={deltaLength:0.0} prevXY={previousLength:0.0} targetXY={preservedForward:0.0} cos={cos:0.000} lateral={lateral:0.0} yaw={yawDelta:0.000} weight={preservedWeight:0.00} preservedYawStatic=1 shortReverse={(shortReverse ? 1 : 0)} nearStatic=1 mediumReverse={(almostNoBackwardResidualDirectionJump ? 1 : 0)} lateralOutlier=0 dirKink=0 decelDrop=0 longJerk=0";
+                    reason = $"world motion damped score={score:0.000} xy={deltaLength:0.0} prevXY={previousLength:0.0} targetXY={preservedForward:0.0} cos={cos:0.000} lateral={lateral:0.0} yaw={yawDelta:0.000} weight={preservedWeight:0.00} preservedYawStatic=1 shortReverse={(shortReverse ? 1 : 0)} nearStatic=1 mediumReverse={(sharpDirectionKink ? 1 : 0)} lateralOutlier=0 dirKink=0 decelDrop=0 longJerk=0";
                 }
                 else
                 {
@@ -312,7 +310,7 @@ internal static partial class Lidar3DReplayTool
             else
             {
                 float fallbackWeight;
-                if (modestLowSupportDirectionJump || movingLowSupportAccelerationJump || movingLowSupportDecelerationJump || highSpeedDecelerationJump)
+                if (modestLowSupportDirectionJump || veryLowSupportDecelerationJump || movingLowSupportDecelerationJump || highSpeedDecelerationJump)
                 {
                     fallbackWeight = score >= 0.55f ? 0.20f : 0.12f;
                 }
@@ -327,7 +325,7 @@ internal static partial class Lidar3DReplayTool
                 // The remaining patterns keep 10% to 20% of the candidate step and take the rest
                 // from the previous 3D world step, Z included.
                 predictedDelta = Vector3.Lerp(previousWorldDelta, deltaVec, fallbackWeight);
-                reason = $"world motion damped score={score:0.000} xy={deltaLength:0.0} prevXY={previousLength:0.0} cos={cos:0.000} lateral={lateral:0.0} yaw={yawDelta:0.000} weight={fallbackWeight:0.00} shortReverse={(shortReverse ? 1 : 0)} nearStatic=0 mediumReverse={(almostNoBackwardResidualDirectionJump ? 1 : 0)} lateralOutlier={(modestLowSupportDirectionJump ? 1 : 0)} dirKink={(balancedLateralDirectionKink ? 1 : 0)} decelDrop={(movingLowSupportAccelerationJump || movingLowSupportDecelerationJump || highSpeedDecelerationJump ? 1 : 0)} longJerk=0";
+                reason = $"world motion damped score={score:0.000} xy={deltaLength:0.0} prevXY={previousLength:0.0} cos={cos:0.000} lateral={lateral:0.0} yaw={yawDelta:0.000} weight={fallbackWeight:0.00} shortReverse={(shortReverse ? 1 : 0)} nearStatic=0 mediumReverse={(sharpDirectionKink ? 1 : 0)} lateralOutlier={(modestLowSupportDirectionJump ? 1 : 0)} dirKink={(balancedLateralDirectionKink ? 1 : 0)} decelDrop={(veryLowSupportDecelerationJump || movingLowSupportDecelerationJump || highSpeedDecelerationJump ? 1 : 0)} longJerk=0";
             }
         }
 
@@ -884,7 +882,7 @@ internal static partial class Lidar3DReplayTool
     private static QT_Transform StabilizeGroundVehicleStep(QT_Transform step)
     {
         step.computeMat();
-        float planarYaw = (float)LessMath.EulerFromQ(step.Q).Z;
+        float planarYaw = LessMath.EulerFromQ(step.Q).Z;
         return QT_Transform.Create(Quaternion.CreateFromAxisAngle(Vector3.UnitZ, planarYaw), step.T);
     }
 }
