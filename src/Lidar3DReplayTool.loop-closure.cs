@@ -88,8 +88,8 @@ static partial class Lidar3DReplayTool {
             Console.WriteLine($"  loop closure localmap failed: firstPts={first.Length}, lastPts={last.Length}, score={loopClosure.score:0.000}, rmse={loopClosure.rmse:0.0}, inliers={loopClosure.inliers}, tested={loopClosure.tested}, reason={loopClosure.reason}");
             localKind = "endpoint-scan";
             first = ToXyz(LoadLidarFrame(allFiles[trajectory[0].FrameIndex]).points, options.IgnoreDistMm);
-            int endIdx2 = Math.Clamp(trajectory[^1].FrameIndex, 0, allFiles.Length - 1);
-            last = ToXyz(LoadLidarFrame(allFiles[endIdx2]).points, options.IgnoreDistMm);
+            int endIdx = Math.Clamp(trajectory[^1].FrameIndex, 0, allFiles.Length - 1);
+            last = ToXyz(LoadLidarFrame(allFiles[endIdx]).points, options.IgnoreDistMm);
             if (first.Length < 300 || last.Length < 300) return false;
             localmapLoopOpt.MaxPoints = Math.Min(Math.Max(options.MaxPoints, 3500), 5000);
             localmapLoopOpt.VoxelSize = 350f;
@@ -378,8 +378,8 @@ static partial class Lidar3DReplayTool {
             original.computeMat();
             // Each pose keeps its own yaw plus its share of the yaw error. The orientation is
             // rebuilt about Z only, so roll and pitch are not carried over.
-            double yawDelta = NormalizeDegrees(YawDegrees(original) + yawError * yw);
-            var q = System.Numerics.Quaternion.CreateFromAxisAngle(Vector3.UnitZ, (float)(yawDelta * Math.PI / 180.0));
+            double correctedYaw = NormalizeDegrees(YawDegrees(original) + yawError * yw);
+            var q = System.Numerics.Quaternion.CreateFromAxisAngle(Vector3.UnitZ, (float)(correctedYaw * Math.PI / 180.0));
             var t = original.T + translationError * (float)tw;
             var pose = QT_Transform.Create(q, t);
             pose.computeMat();
