@@ -474,9 +474,9 @@ internal static partial class Lidar3DReplayTool
             // Starting from maxDist squared means only points strictly closer than maxDist are
             // accepted. On a tie, the first point found is kept.
             float best = maxDist * maxDist;
-            int cx = (int)MathF.Floor((float)(query.X / voxel));
-            int cy = (int)MathF.Floor((float)(query.Y / voxel));
-            int cz = (int)MathF.Floor((float)(query.Z / voxel));
+            int cx = (int)MathF.Floor(query.X / voxel);
+            int cy = (int)MathF.Floor(query.Y / voxel);
+            int cz = (int)MathF.Floor(query.Z / voxel);
             // The search covers a cube of cells around the query cell, at least one cell in each
             // direction. With maxDist 900 and voxel 400, radiusCells is 3, so 7x7x7 = 343 cells
             // are probed. The cost grows with the cube of maxDist/voxel.
