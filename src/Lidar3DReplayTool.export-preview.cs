@@ -97,7 +97,7 @@ namespace DetourLite
             for (var i = 1; i < targetFrames; i++)
             {
                 var file = allFiles[i];
-                var (points, intensities) = LoadPreviewWithIntensities(file, loadTimes, preprocessTimes);
+                var (points, intensities) = LoadPreviewWithProgression(file, loadTimes, preprocessTimes);
                 var filtered = points;
                 var frameStopwatch = Stopwatch.StartNew();
                 // The submap is passed as a delegate and is not built here.

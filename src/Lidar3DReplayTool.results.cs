@@ -15,14 +15,14 @@ internal static partial class Lidar3DReplayTool
     /// </summary>
     private static int RegistrationKey(Vector3 point, float voxel) => LessMath.toId(point / voxel);
 
-    private static Vector3[] LoadPreview(string file) => LoadPreviewWithIntensities(file).Points;
+    private static Vector3[] LoadPreview(string file) => LoadPreviewWithProgression(file).Points;
 
     /// <summary>
     /// Loads a frame as XYZ with, for each kept point, its sweep progression (0 at the first raw
     /// point, 1 at the last), which is what DeskewPoints needs beside the points. The file read and
     /// the conversion are timed into the given lists.
     /// </summary>
-    private static (Vector3[] Points, float[] Progression) LoadPreviewWithIntensities(string file, List<double>? loadTimes = null, List<double>? preprocessTimes = null)
+    private static (Vector3[] Points, float[] Progression) LoadPreviewWithProgression(string file, List<double>? loadTimes = null, List<double>? preprocessTimes = null)
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var frame = LoadLidarFrame(file);
