@@ -180,19 +180,19 @@ namespace DetourLite
                 {
                     continue;
                 }
-                // Despite its name, inv holds the count. Dividing the sums by it gives means and a
+                // Dividing the sums by the count gives means and a
                 // population covariance, E[xy] − mean·mean, stored as the six upper-triangle terms
                 // xx, xy, xz, yy, yz, zz.
-                double inv = c.n;
-                double mx = c.sx / inv;
-                double my = c.sy / inv;
-                double mz = c.sz / inv;
-                cov[0] = c.sxx / inv - mx * mx;
-                cov[1] = c.sxy / inv - mx * my;
-                cov[2] = c.sxz / inv - mx * mz;
-                cov[3] = c.syy / inv - my * my;
-                cov[4] = c.syz / inv - my * mz;
-                cov[5] = c.szz / inv - mz * mz;
+                double count = c.n;
+                double mx = c.sx / count;
+                double my = c.sy / count;
+                double mz = c.sz / count;
+                cov[0] = c.sxx / count - mx * mx;
+                cov[1] = c.sxy / count - mx * my;
+                cov[2] = c.sxz / count - mx * mz;
+                cov[3] = c.syy / count - my * my;
+                cov[4] = c.syz / count - my * mz;
+                cov[5] = c.szz / count - mz * mz;
                 (double lambdaMin, Vector3 normal) = Lidar3DMapQualityTool.SmallestEigen(cov, out _, out double lambda2);
                 // Drops cells that are too thick or too line-like to be a plane. Thickness is the
                 // standard deviation along the normal, limited to 90 mm. The second eigenvalue
@@ -453,8 +453,7 @@ namespace DetourLite
                             Vector3 q = prevXyz[i];
                             for (int k = steps.Count - 1; k >= 0; k--)
                             {
-                                QT_Transform s2 = steps[k];
-                                q = s2.ReverseTransform(q);
+                                q = steps[k].ReverseTransform(q);
                             }
                             accXyz.Add(q);
                             accInt.Add(prevInt[i]);
@@ -469,7 +468,7 @@ namespace DetourLite
                 float[] semConf = new float[workXyz.Length];
                 Stopwatch sw = Stopwatch.StartNew();
                 // Labels every accumulated point, not just the current frame.
-                bool ok = SemanticUnderstanding.TryLabelPoints(workXyz, accInt.ToArray(), null, 300f, 200000f, labels, semConf, out double inferMs, out string info, out int labeledEfficiency);
+                bool ok = SemanticUnderstanding.TryLabelPoints(workXyz, accInt.ToArray(), null, 300f, 200000f, labels, semConf, out double inferMs, out string info, out int labeledPoints);
                 sw.Stop();
                 rec.TotalMs = sw.Elapsed.TotalMilliseconds;
                 rec.InferMs = inferMs;
@@ -491,7 +490,7 @@ namespace DetourLite
                 // frames served only as context for the model.
                 Array.Copy(labels, curLabels, inputPoints);
                 Array.Copy(semConf, curConf, inputPoints);
-                rec.LabeledPoints = labeledEfficiency;
+                rec.LabeledPoints = labeledPoints;
                 rec.Slow = rec.TotalMs > options.DeepSemanticLatencyThresholdMs;
                 if (rec.Slow)
                 {
@@ -568,14 +567,14 @@ namespace DetourLite
                 }
                 if (options.ExportResults)
                 {
-                    string wx = SanitizeFileName(RelativeSequenceName(result.Dir, options.Dir));
+                    string sequenceName = SanitizeFileName(RelativeSequenceName(result.Dir, options.Dir));
                     string deepDir = Path.Combine(Path.GetFullPath(options.OutputDir), "visuals", "deepsem");
                     Directory.CreateDirectory(deepDir);
-                    string deepBase = wx + "_" + SanitizeFileName(Path.GetFileNameWithoutExtension(filename));
+                    string deepBase = sequenceName + "_" + SanitizeFileName(Path.GetFileNameWithoutExtension(filename));
                     rec.SemanticPng = "visuals/deepsem/" + deepBase + "_semantic.png";
-                    WriteSemanticTopDownPng(Path.Combine(deepDir, deepBase + "_semantic.png"), wx + " deep semantics", xyz, curLabels);
+                    WriteSemanticTopDownPng(Path.Combine(deepDir, deepBase + "_semantic.png"), sequenceName + " deep semantics", xyz, curLabels);
                     rec.PlanarPng = "visuals/deepsem/" + deepBase + "_planar2d.png";
-                    WritePlanar2DComparisonPng(Path.Combine(deepDir, deepBase + "_planar2d.png"), wx + " deep-planar 2D-lization", deepProj?.Points, geoProj?.Points);
+                    WritePlanar2DComparisonPng(Path.Combine(deepDir, deepBase + "_planar2d.png"), sequenceName + " deep-planar 2D-lization", deepProj?.Points, geoProj?.Points);
                 }
                 Console.WriteLine($"    deep-semantic: n={inputPoints}, accum={rec.AccumFrames}f/{rec.AccumPoints}p, labeled={rec.LabeledPoints}, dyn={rec.DynamicPoints}, mov={rec.MovablePoints}, ground={rec.GroundPoints}, vert={rec.VerticalPoints}, static={rec.StaticRefPoints}, unk={rec.UnknownPoints}, inferMs={rec.InferMs:0.0}, totalMs={rec.TotalMs:0.0}, trackMs={rec.TrackMs:0.0}, trackLabeled={rec.TrackLabeledRatio:0.00}, trackAgree={rec.TrackAgreement:0.00}, planar2d deep/geo={rec.DeepProjectedPoints}/{rec.GeoProjectedPoints}{(rec.Slow ? " SLOW" : "")}");
             }
