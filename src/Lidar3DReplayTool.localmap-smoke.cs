@@ -180,7 +180,7 @@ namespace DetourLite
             refineCorrection.computeMat();
             refineTranslationMm = refineCorrection.T.Length();
             refineRotationDeg = RotationDegrees(refineCorrection);
-            refineImplausible = IsImplausible((float)refineTranslationMm, refineRotationDeg, options);
+            refineImplausible = IsImplausible(refineTranslationMm, refineRotationDeg, options);
             // This falls back to the odometry seed when the refined correction looks implausible
             // and the seed scores at least min(threshold, 90% of the refined score). With a
             // threshold of 0.5, a refined score of 0.8 needs the seed at 0.5 or above. A refined
@@ -199,7 +199,7 @@ namespace DetourLite
                 refineRotationDeg = RotationDegrees(refineCorrection);
                 // The correction is now an identity, so this flag is recomputed rather than
                 // assumed false. It follows whatever IsImplausible reports for a zero correction.
-                refineImplausible = IsImplausible((float)refineTranslationMm, refineRotationDeg, options);
+                refineImplausible = IsImplausible(refineTranslationMm, refineRotationDeg, options);
                 poseSeedFallback = true;
             }
 
@@ -309,7 +309,6 @@ namespace DetourLite
                 return;
             }
 
-            Vector3[][] segmentPoints = window.Frames;
             QT_Transform[] segmentPoses = window.Poses;
             int movingFrames = window.MovingFrames;
             int movingStart = window.MovingStart;
