@@ -159,13 +159,13 @@ internal static partial class Lidar3DReplayTool
     }
     private static Lidar3DFrame CreateReplayFrame(Vector3[] points)
     {
-        var rawAzimuth = new LidarPoint3D[points.Length];
+        var rawAzd = new LidarPoint3D[points.Length];
         var rawOk = new byte[points.Length];
         for (var i = 0; i < points.Length; i++)
         {
             var p = points[i];
             var d = p.Length();
-            rawAzimuth[i] = new LidarPoint3D
+            rawAzd[i] = new LidarPoint3D
             {
                 d = d,
                 azimuth = (float)(Math.Atan2(p.Y, p.X) * 180.0 / Math.PI),
@@ -178,13 +178,13 @@ internal static partial class Lidar3DReplayTool
         }
         // The constructor is bypassed, so any field not assigned below keeps its default value.
         var frame = (Lidar3DFrame)FormatterServices.GetUninitializedObject(typeof(Lidar3DFrame));
-        frame.rawAZD = rawAzimuth;
+        frame.rawAZD = rawAzd;
         frame.rawOK = rawOk;
         // Both fields hold the caller's array itself, so changes through either one are visible in
         // both.
         frame.rawXYZ = points;
         frame.corrected = points;
-        frame.lerpVal = rawAzimuth.Select(p => p.progression).ToArray();
+        frame.lerpVal = rawAzd.Select(p => p.progression).ToArray();
         return frame;
     }
     private static double PoseSpan(IReadOnlyList<Vector3> centers)
@@ -197,7 +197,7 @@ internal static partial class Lidar3DReplayTool
                 span = Math.Max(span, (centers[i] - centers[j]).Length());
         return span;
     }
-    private static Vector3[] SampleFor3D(Vector3[] points, int maxPoints = 12000)
+    private static Vector3[] SampleFor3D(Vector3[] points, int maxPoints = Export3DComponentPoints)
     {
         if (points == null || points.Length == 0) return Array.Empty<Vector3>();
         // Non-finite points are filtered after index sampling, so the output can be shorter than
@@ -396,10 +396,10 @@ internal static partial class Lidar3DReplayTool
     private static double RotationDegrees(QT_Transform qt)
     {
         var q = Quaternion.Normalize(qt.Q);
-        var vector = new Vector3(q.X, q.Y, q.Z).Length();
+        var vectorLength = new Vector3(q.X, q.Y, q.Z).Length();
         // Abs(W) picks the shorter of q and -q, so the angle stays in [0, 180]. Normalizing lets
         // non-unit quaternions through.
-        return 2.0 * Math.Atan2(vector, Math.Abs(q.W)) * 180.0 / Math.PI;
+        return 2.0 * Math.Atan2(vectorLength, Math.Abs(q.W)) * 180.0 / Math.PI;
     }
     private static int EffectivePairsPerSequence(Options options)
     {
