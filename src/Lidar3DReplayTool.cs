@@ -18,7 +18,7 @@ internal static partial class Lidar3DReplayTool
         // Materialized once so the count printed, the empty check and the evaluation loop all see
         // the same set of sequences.
         var sequences = EnumerateSequences(o).ToArray();
-        Console.WriteLine("replay3d-coarse: version 1.16.13-fanrestore");
+        Console.WriteLine($"replay3d-coarse: version {ToolVersion}");
         // Printed before the empty check, so even a run that finds no sequences shows the parsed
         // options it used.
         Console.WriteLine($"replay3d-coarse: dir={o.Dir}, inputDirs={o.InputDirs.Count}, sequences={sequences.Length}, framesPerSequence={o.FramesPerSequence}, pairsPerSequence={EffectivePairsPerSequence(o)}, exportFrames={o.ExportFramesPerSequence}, sampleMode={o.SampleMode}, recursive={o.Recursive}, scoreThreshold={o.ScoreThreshold:0.000}, latencyThresholdMs={o.LatencyThresholdMs:0.0}, maxTranslationMm={o.MaxTranslationMm:0.0}, maxRotationDeg={o.MaxRotationDeg:0.0}, earlyAcceptScore={o.EarlyAcceptScore:0.000}, scanregSmoke={o.ScanRegSmoke}, projection2dSmoke={o.Projection2DSmoke}, semanticMaskSmoke={o.SemanticMaskSmoke}, semanticResidualSmoke={o.SemanticResidualSmoke}, scanregGpuBenchmark={o.ScanRegGpuBenchmark}, scanregMixedGpuBenchmark={o.ScanRegMixedGpuBenchmark}, fineMonotonicSmoke={o.FineMonotonicSmoke}, localmapSmoke={o.LocalmapSmoke}, localmapSelfSmoke={o.LocalmapSelfSmoke}, scanToLocalmapSmoke={o.ScanToLocalmapSmoke}, randomLocalmapSmoke={o.RandomLocalmapSmoke}, exportResults={o.ExportResults}, outputDir={o.OutputDir}");

@@ -17,7 +17,7 @@ namespace DetourLite {
     internal static partial class Lidar3DReplayTool {
 
         public static void RunScanRegYawProbe(string[] args) {
-            Console.WriteLine("scanreg-yaw-probe: version 1.16.13-fanrestore");
+            Console.WriteLine($"scanreg-yaw-probe: version {ToolVersion}");
             string corpusDir = args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal));
             float maxRange = 1000f;
             if (string.IsNullOrWhiteSpace(corpusDir) || !Directory.Exists(corpusDir)) {
@@ -158,7 +158,7 @@ namespace DetourLite {
         // Render sequence result visuals from files that already exist.
         // Reuses maps3d/*.3dlm and trajectories/*.csv, then rebuilds visuals, visual3d and util.viewer without rerunning odometry.
         public static void RenderExistingResultPngs(string[] args) {
-            Console.WriteLine("render3d-results: version 1.16.13-fanrestore");
+            Console.WriteLine($"render3d-results: version {ToolVersion}");
             // The first non-empty argument not starting with "--" is the result root.
             string root = args.FirstOrDefault(a => !string.IsNullOrWhiteSpace(a) && !a.StartsWith("--", StringComparison.Ordinal));
             if (string.IsNullOrWhiteSpace(root)) {
