@@ -19,7 +19,7 @@ namespace DetourLite {
         public static void RunScanRegYawProbe(string[] args) {
             Console.WriteLine($"scanreg-yaw-probe: version {ToolVersion}");
             string corpusDir = args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal));
-            float maxRange = 1000f;
+            float minDistMm = 1000f;
             if (string.IsNullOrWhiteSpace(corpusDir) || !Directory.Exists(corpusDir)) {
                 Console.WriteLine("usage: DetourLite --scanreg-yaw-probe <corpus-dir>");
                 Environment.ExitCode = 2;
@@ -54,7 +54,7 @@ namespace DetourLite {
                 int[,] breakHist = new int[configs.Length, 8];
                 double sumTruth = 0; int n = 0;
                 foreach (int idx in indices) {
-                    Vector3[] ori = LoadFramePoints(files[idx], maxRange);
+                    Vector3[] ori = LoadFramePoints(files[idx], minDistMm);
                     if (ori.Length < 500) continue;
                     QT_Transform injection = QT_Transform.Zero;
                     // Yaw is a rotation about +Z. Degrees are converted to radians, so 2° becomes
@@ -111,8 +111,8 @@ namespace DetourLite {
             // pairing (4,5), (9,10) and so on. Starting at step keeps fi-1 at or above 0.
             int step = Math.Max(1, files.Length / 160);
             for (int fi = step; fi < files.Length; fi += step) {
-                Vector3[] prevOri = LoadFramePoints(files[fi - 1], maxRange);
-                Vector3[] curOri = LoadFramePoints(files[fi], maxRange);
+                Vector3[] prevOri = LoadFramePoints(files[fi - 1], minDistMm);
+                Vector3[] curOri = LoadFramePoints(files[fi], minDistMm);
                 if (prevOri.Length < 500 || curOri.Length < 500) continue;
                 BenchmarkPointQueryer qPrev = new BenchmarkPointQueryer(prevOri, 2000, 450f, false, false);
                 Vector3[] curSampled = Downsample(curOri, 350f, 2000, 200000f);
