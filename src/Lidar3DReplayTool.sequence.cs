@@ -153,7 +153,7 @@ namespace DetourLite
                     // These options are used only to score alignments. Both the coarse and the
                     // fine transform are scored with the same 1200 match distance and no ICP, so
                     // their RMSE and score can be compared directly.
-                    var before = new CoarsePointCloudRegistration3D.Options
+                    var scoringOptions = new CoarsePointCloudRegistration3D.Options
                     {
                         MaxPoints = options.MaxPoints,
                         VoxelSize = 350,
@@ -161,12 +161,12 @@ namespace DetourLite
                         MaxMatchDistance = 1200,
                         IcpIterations = 0
                     };
-                    var coarseAfter = CoarsePointCloudRegistration3D.EvaluateAlignment(previousCloud, currentCloud, cand.qt, before);
+                    var coarseAfter = CoarsePointCloudRegistration3D.EvaluateAlignment(previousCloud, currentCloud, cand.qt, scoringOptions);
                     var fineSw = Stopwatch.StartNew();
                     // Fine registration starts from the coarse transform rather than from zero.
                     var fine = Lidar3DOdometry.RegisterScan(q, scan, types, cand.qt, iteration: 8, minMatchesPerType: 2);
                     fineSw.Stop();
-                    var fineAfter = CoarsePointCloudRegistration3D.EvaluateAlignment(previousCloud, currentCloud, fine.qt, before);
+                    var fineAfter = CoarsePointCloudRegistration3D.EvaluateAlignment(previousCloud, currentCloud, fine.qt, scoringOptions);
                     // Fine is rejected if RMSE grows past tolerance × coarse RMSE + 5, or if the
                     // score drops by more than 0.05. With a coarse RMSE of 40 and a tolerance of
                     // 1.1, the limit is 49, so a fine RMSE of 50 falls back to coarse.
