@@ -24,14 +24,14 @@ namespace DetourLite
     //   <result-dir>/planar2d-quality.csv       — per-sequence planarization metrics
     internal static class Lidar3DPlanarize2DTool
     {
-        // v1.13.0-igndist: ignore-distance gate (--ignore-dist-mm, default 1000) is passed to
+        // The ignore-distance gate (--ignore-dist-mm, default 1000) is passed to
         //   Lidar3DReplayTool.LoadFramePoints and AutoPlanarizeOptions.MinRangeMm.
         private const string ToolVersion = "1.13.0-igndist";
 
         public static void Run(string[] args)
         {
             Console.WriteLine("planarize2d: version " + ToolVersion);
-            var resultDir = (string?)null;
+            string? resultDir = null;
             var dirRootSpecs = new List<string>();
             int stride = 2;
             float kfEveryMm = 1500f;
@@ -164,7 +164,7 @@ namespace DetourLite
             var winThinPlan = new List<double>(); var winThinGeo = new List<double>();
             int winCount = 0;
 
-            var earliestPose = new List<Vector2>(traj.Count);
+            var trajectoryPoints = new List<Vector2>(traj.Count);
             var keyframes = new List<(int FrameIndex, float X, float Y, float YawDeg, Vector2[] Points)>();
             var frameThinP50 = new List<double>(); var frameThinP90 = new List<double>();
             var tilts = new List<double>();
@@ -182,7 +182,7 @@ namespace DetourLite
                 if (!traj.TryGetValue(i, out var pose)) continue;
                 // Every posed frame is recorded before the stride check, so the trajectory overlay
                 // shows the full path and not only processed frames.
-                earliestPose.Add(new Vector2(pose.X, pose.Y));
+                trajectoryPoints.Add(new Vector2(pose.X, pose.Y));
                 if (i % stride != 0) continue;
                 var points3 = Lidar3DReplayTool.LoadFramePoints(files[i], ignoreDistMm);
                 if (points3.Length < 100) continue;
@@ -287,8 +287,8 @@ namespace DetourLite
             report.Map2dlm = "maps2d/" + name + ".2dlm";
             Write2dlm(Path.Combine(maps2dDir, name + ".2dlm"), keyframes);
             report.MapPng = "visuals/planar2d/" + name + "_map.png";
-            WritePlanarMapPng(Path.Combine(visualsDir, name + "_map.png"), name, planMap, 60f, earliestPose, report);
-            WritePlanarMapPng(Path.Combine(visualsDir, name + "_map_geo.png"), name + " (geometric baseline)", geoMap, 60f, earliestPose, null);
+            WritePlanarMapPng(Path.Combine(visualsDir, name + "_map.png"), name, planMap, 60f, trajectoryPoints, report);
+            WritePlanarMapPng(Path.Combine(visualsDir, name + "_map_geo.png"), name + " (geometric baseline)", geoMap, 60f, trajectoryPoints, null);
             return report;
         }
 
@@ -313,10 +313,10 @@ namespace DetourLite
             using var textBrush = new SolidBrush(Color.FromArgb(240, 20, 24, 30));
             using var pBrush = new SolidBrush(Color.FromArgb(240, 0, 90, 220));
             using var gBrush = new SolidBrush(Color.FromArgb(240, 120, 128, 140));
-            using var red = new Pen(Color.FromArgb(200, 210, 216, 224), 1.5f);
+            using var dividerPen = new Pen(Color.FromArgb(200, 210, 216, 224), 1.5f);
             g.DrawString($"{title} — AUTO (thin p50 {auto.ThinnessP50Mm:0}mm, tilt {auto.TiltFromSensorZDeg:0.0}deg, kept {auto.KeptPoints})", font, textBrush, 10, 10);
             g.DrawString($"GEO baseline ({geoPoints.Length} pts)", font, textBrush, 770, 10);
-            g.DrawLine(red, 760, 0, 760, 820);
+            g.DrawLine(dividerPen, 760, 0, 760, 820);
             void DrawPanel(Vector2[] pts, Brush brush, int xOff)
             {
                 foreach (var p in pts)
@@ -434,7 +434,7 @@ namespace DetourLite
             var ys = pts.Select(p => p.P.Y).Concat(trajectory.Select(p => p.Y)).OrderBy(v => v).ToArray();
             float Pct(float[] a, double q) => a[Math.Max(0, Math.Min(a.Length - 1, (int)(a.Length * q)))];
             float minX = Pct(xs, 0.005) - 2000, maxX = Pct(xs, 0.995) + 2000, minY = Pct(ys, 0.005) - 2000, maxY = Pct(ys, 0.995) + 2000;
-            float scale = Math.Min((float)(1600 - 120) / (maxX - minX), (float)(1100 - 120) / (maxY - minY));
+            float scale = Math.Min((1600 - 120) / (maxX - minX), (1100 - 120) / (maxY - minY));
             float Px(float v) => 60 + (v - minX) * scale;
             float Py(float v) => 1100 - 60 - (v - minY) * scale;
             using var bmp = new Bitmap(1600, 1100, PixelFormat.Format32bppArgb);
