@@ -36,7 +36,7 @@ namespace DetourLite
             int stride = 2;
             float kfEveryMm = 1500f;
             float ignoreDistMm = 1000f;
-            var corpusRoot = "D:\\corpus\\3dpc";
+            var corpusRoot = Path.Combine("corpus", "3dpc");
             for (int i = 0; i < args.Length; i++)
             {
                 switch (args[i].ToLowerInvariant())

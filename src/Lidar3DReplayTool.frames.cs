@@ -445,7 +445,7 @@ namespace DetourLite
 
         private sealed class Options
         {
-            public string Dir = @"D:\corpus\3dpc";
+            public string Dir = Path.Combine("corpus", "3dpc");
             public List<string> InputDirs = [];
             public bool Recursive;
             public int FramesPerSequence = 20;
