@@ -288,7 +288,7 @@ namespace DetourLite
                 // A link is drawn when at least one of its ends is strictly inside the view; links
                 // with both ends outside are skipped even if they cross the view.
                 if (paintX1 > 0 && paintX1 < paintW && paintY1 > 0 && paintY1 < paintH || paintX2 > 0 && paintX2 < paintW && paintY2 > 0 && paintY2 < paintH)
-                    g.DrawLine(TCconPen, (float)paintX1, (float)paintY1, (float)paintX2, (float)paintY2);
+                    g.DrawLine(TCconPen, paintX1, paintY1, paintX2, paintY2);
             }
         }
 
@@ -478,7 +478,7 @@ namespace DetourLite
                                     // Because the overlay persists between frames, this is what
                                     // erases a cell that matched on an earlier frame.
                                     if (sameAs > 0 || w) FillRectangle(Color.FromArgb(80, 0, 160, 0), (int)(fx / 8), (int)(fy / 8));
-                                    else { FillRectangle(Color.FromArgb(0, 0, 0, 0), (int)(fx / 8), (int)(fy / 8)); ; }
+                                    else { FillRectangle(Color.FromArgb(0, 0, 0, 0), (int)(fx / 8), (int)(fy / 8)); }
                                 }
                             }
                         }
@@ -537,8 +537,8 @@ namespace DetourLite
                 using (var bmpp = new Bitmap(paintW / fac, paintH / fac, PixelFormat.Format8bppIndexed))
                 {
                     var bmpData = bmpp.LockBits(new System.Drawing.Rectangle(0, 0, paintW / fac, paintH / fac), System.Drawing.Imaging.ImageLockMode.ReadWrite, bmpp.PixelFormat);
-                    System.IntPtr pixels = (System.IntPtr)bmpData.Scan0;
-                    System.Drawing.Imaging.ColorPalette palette; ;
+                    System.IntPtr pixels = bmpData.Scan0;
+                    System.Drawing.Imaging.ColorPalette palette;
                     // 8bpp bitmap rows are padded to a multiple of 4 bytes. When the width is
                     // already a multiple of 4, the packed array matches the stride and is copied
                     // in one call; otherwise it is copied row by row. Example: a width of 250 has
@@ -662,9 +662,9 @@ namespace DetourLite
                         {
                             var x = (pt.X - centerX) * scale + paintW / 2;
                             var y = -(pt.Y - centerY) * scale + paintH / 2;
-                            g.DrawLine(pen, (float)x - 7, (float)y - 7, (float)x + 7, (float)y + 7);
-                            g.DrawLine(pen, (float)x + 7, (float)y - 7, (float)x - 7, (float)y + 7);
-                            g.DrawEllipse(pen, (float)x - 9, (float)y - 9, 17, 17);
+                            g.DrawLine(pen, x - 7, y - 7, x + 7, y + 7);
+                            g.DrawLine(pen, x + 7, y - 7, x - 7, y + 7);
+                            g.DrawEllipse(pen, x - 9, y - 9, 17, 17);
                         }
                 }
             }
@@ -837,13 +837,12 @@ namespace DetourLite
                 // drawn regardless.
                 if (vv.oldness >= 10)
                 {
-                    var lk = vv.trace;
                     (DetourCore.Types.GroundTexKeyframe, RegPair)[] arr;
-                    lock (lk)
+                    lock (vv.trace)
                         arr = vv.trace.ToArray();
                     foreach (var pv in arr)
                     {
-                        System.Drawing.Bitmap pvBmp = pv.Item1.bmp as Bitmap;
+                        System.Drawing.Bitmap pvBmp = pv.Item1.bmp;
                         float px = (pv.Item1.x - centerX) * scale;
                         float py = -(pv.Item1.y - centerY) * scale;
                         py += paintH / 2;
@@ -889,7 +888,7 @@ namespace DetourLite
                 // from the dark-red trace tiles.
                 if (vv.reference != null)
                 {
-                    Bitmap vBmp = vv.reference.bmp as Bitmap;
+                    Bitmap vBmp = vv.reference.bmp;
                     float px = (vv.reference.x - centerX) * scale;
                     float py = -(vv.reference.y - centerY) * scale;
                     py += paintH / 2;
@@ -984,7 +983,6 @@ namespace DetourLite
                 var gys = -(int)((gf * xinterval - centerY) * scale) + paintH / 2;
                 // Stops once a line falls past the bottom edge.
                 if (gys > paintH) break;
-                var pu = g.PageUnit;
                 g.DrawLine(Pens.BlueViolet, 0, gys, paintW, gys);
                 var size = g.MeasureString((gf * fac2 * baseGridInterval / 1000.0).ToString("0.#") + gridunit, SystemFonts.DefaultFont);
                 g.DrawString((gf * fac2 * baseGridInterval / 1000.0).ToString("0.#") + gridunit, SystemFonts.DefaultFont, Brushes.BlueViolet, paintW - size.Width, gys);
@@ -1012,11 +1010,11 @@ namespace DetourLite
                     float r = Math.Max(5, 40 * scale);
                     if (px > 0 && px < paintW && py > 0 && py < paintH)
                     {
-                        g.DrawEllipse(Pens.Wheat, (float)px - r, (float)py - r, r * 2, r * 2);
+                        g.DrawEllipse(Pens.Wheat, px - r, py - r, r * 2, r * 2);
                         // The arrow points along the tag heading; y is subtracted because screen y
                         // grows downward.
-                        g.DrawLine(tagpen, (float)px, (float)py, (float)(px + Math.Cos(th) * r), (float)(py - Math.Sin(th) * r));
-                        g.DrawString($"ID{site.TagID}" + (string.IsNullOrWhiteSpace(site.TagExt) ? "" : $":{site.TagExt}"), SystemFonts.DefaultFont, Brushes.Wheat, (float)(px + r + 5), (float)py);
+                        g.DrawLine(tagpen, px, py, (float)(px + Math.Cos(th) * r), (float)(py - Math.Sin(th) * r));
+                        g.DrawString($"ID{site.TagID}" + (string.IsNullOrWhiteSpace(site.TagExt) ? "" : $":{site.TagExt}"), SystemFonts.DefaultFont, Brushes.Wheat, px + r + 5, py);
                     }
                 }
             }
@@ -1640,7 +1638,7 @@ namespace DetourLite
                         tx += paintW / 2;
                         // Each tile is converted from its GDI bitmap on every call.
                         var pb = CycleGUI.SoftwareBitmap.FromGdiBitmap(pt.bmp);
-                        sb.DrawBitmapTransformed(pb, tx, ty, (float)(source.settings.viewField * scale), (float)(source.settings.viewField * scale), -pt.th, 1.0f);
+                        sb.DrawBitmapTransformed(pb, tx, ty, source.settings.viewField * scale, source.settings.viewField * scale, -pt.th, 1.0f);
                     }
                 }
             }
@@ -1651,12 +1649,11 @@ namespace DetourLite
                 var vv = (DetourCore.Algorithms.GroundTexVO)vo.GetInstance();
                 if (vv.oldness >= 10)
                 {
-                    var lk = vv.trace;
                     (DetourCore.Types.GroundTexKeyframe, RegPair)[] arr;
-                    lock (lk) arr = vv.trace.ToArray();
+                    lock (vv.trace) arr = vv.trace.ToArray();
                     foreach (var pv in arr)
                     {
-                        var bmp = pv.Item1.bmp as System.Drawing.Bitmap;
+                        var bmp = pv.Item1.bmp;
                         float px = (pv.Item1.x - centerX) * scale;
                         float py = -(pv.Item1.y - centerY) * scale;
                         py += paintH / 2;
@@ -1664,7 +1661,7 @@ namespace DetourLite
                         var b = CycleGUI.SoftwareBitmap.FromGdiBitmap(bmp);
                         // The last argument is opacity: trace tiles are drawn at 0.5 and the
                         // reference tile at 1.0.
-                        sb.DrawBitmapTransformed(b, px, py, (float)(vo.viewField * scale), (float)(vo.viewField * scale), -pv.Item1.th, 0.5f);
+                        sb.DrawBitmapTransformed(b, px, py, vo.viewField * scale, vo.viewField * scale, -pv.Item1.th, 0.5f);
                         int half = (int)(vo.viewField * scale / 2.0f);
                         sb.DrawRect((int)(px - half), (int)(py - half), (int)(vo.viewField * scale), (int)(vo.viewField * scale), Colors.Rgba(139, 0, 0, 255), false);
                         if (pv.Item1.BestComputed.Item3 > -10)
@@ -1680,13 +1677,13 @@ namespace DetourLite
                 }
                 if (vv.reference != null)
                 {
-                    var vBmp = vv.reference.bmp as System.Drawing.Bitmap;
+                    var vBmp = vv.reference.bmp;
                     float px = (vv.reference.x - centerX) * scale;
                     float py = -(vv.reference.y - centerY) * scale;
                     py += paintH / 2;
                     px += paintW / 2;
                     var rb = CycleGUI.SoftwareBitmap.FromGdiBitmap(vBmp);
-                    sb.DrawBitmapTransformed(rb, px, py, (float)(vo.viewField * scale), (float)(vo.viewField * scale), -vv.reference.th, 1.0f);
+                    sb.DrawBitmapTransformed(rb, px, py, vo.viewField * scale, vo.viewField * scale, -vv.reference.th, 1.0f);
                     int half = (int)(vo.viewField * scale / 2.0f);
                     sb.DrawRect((int)(px - half), (int)(py - half), (int)(vo.viewField * scale), (int)(vo.viewField * scale), Colors.Rgba(0, 255, 0, 255), false);
                 }
