@@ -1180,7 +1180,7 @@ namespace DetourLite
 
                 // Outline corners are turned from cart-local to world coordinates with the cart
                 // heading, then mapped to the screen.
-                void poly(System.Drawing.Graphics e2, Pen pen, PointF[] points)
+                void poly(System.Drawing.Graphics graphics, Pen pen, PointF[] points)
                 {
                     var cp1s = points.Select(pt =>
                     {
@@ -1195,13 +1195,13 @@ namespace DetourLite
                     // Fewer than 2 corners draw a small dot instead of a polygon.
                     if (points.Length < 2)
                     {
-                        e2.DrawEllipse(pen, cp1s[0].X - 3, cp1s[0].Y - 3, 5, 5);
+                        graphics.DrawEllipse(pen, cp1s[0].X - 3, cp1s[0].Y - 3, 5, 5);
                         return;
                     }
                     // The translucent kartBrush fill goes down first so the outline stays visible
                     // on top of it.
-                    e2.FillPolygon(this.kartBrush, cp1s);
-                    e2.DrawPolygon(pen, cp1s);
+                    graphics.FillPolygon(this.kartBrush, cp1s);
+                    graphics.DrawPolygon(pen, cp1s);
                 }
 
                 poly(g, Pens.White, points);
@@ -1325,18 +1325,18 @@ namespace DetourLite
 
             // Lidars named in an AggregateLidar's comma-separated names list are collected here
             // and skipped below. Names are trimmed, and names that match no Lidar2D are dropped.
-            var akssLidar = DetourCore.Configuration.conf.layout.components.OfType<DetourDance.AggregateLidar>().
+            var aggregatedLidars = DetourCore.Configuration.conf.layout.components.OfType<DetourDance.AggregateLidar>().
                 SelectMany(p => p.names.Split(',').Select(a => DetourCore.Configuration.conf.layout.FindByName<Lidar2D>(a.Trim()))).
                 Where(p => p != null).ToArray();
 
-            foreach (var cameraVo in DetourCore.Configuration.conf.layout.components.Where(p => p is Lidar2D))
+            foreach (var component in DetourCore.Configuration.conf.layout.components.Where(p => p is Lidar2D))
             {
                 // Lidars that belong to an aggregate are skipped here.
-                if (akssLidar.Contains(cameraVo)) continue;
+                if (aggregatedLidars.Contains(component)) continue;
 
-                var cam = cameraVo as Lidar2D;
-                var stat = (Lidar2DStat)cam.status;
-                var tp = LessMath.Transform2D(Tuple.Create(CartLocation.latest.x, CartLocation.latest.y, CartLocation.latest.th), Tuple.Create(cam.x, cam.y, cam.th));
+                var lidar = component as Lidar2D;
+                var stat = (Lidar2DStat)lidar.status;
+                var tp = LessMath.Transform2D(Tuple.Create(CartLocation.latest.x, CartLocation.latest.y, CartLocation.latest.th), Tuple.Create(lidar.x, lidar.y, lidar.th));
                 var frm = stat.lastComputed;
                 // A computed lidar frame with st_time more than 1000 behind
                 // G.watch.TimeStampMillis is discarded. The last capture is then drawn at the
@@ -1418,16 +1418,16 @@ namespace DetourLite
                 }
             }
 
-            var akssLidar = DetourCore.Configuration.conf.layout.components.OfType<DetourDance.AggregateLidar>().
+            var aggregatedLidars = DetourCore.Configuration.conf.layout.components.OfType<DetourDance.AggregateLidar>().
                 SelectMany(p => p.names.Split(',').Select(a => DetourCore.Configuration.conf.layout.FindByName<Lidar2D>(a.Trim()))).
                 Where(p => p != null).ToArray();
 
-            foreach (var cameraVo in DetourCore.Configuration.conf.layout.components.Where(p => p is Lidar2D))
+            foreach (var component in DetourCore.Configuration.conf.layout.components.Where(p => p is Lidar2D))
             {
-                if (akssLidar.Contains(cameraVo)) continue;
-                var cam = cameraVo as Lidar2D;
-                var stat = (Lidar2DStat)cam.status;
-                var tp = LessMath.Transform2D(Tuple.Create(CartLocation.latest.x, CartLocation.latest.y, CartLocation.latest.th), Tuple.Create(cam.x, cam.y, cam.th));
+                if (aggregatedLidars.Contains(component)) continue;
+                var lidar = component as Lidar2D;
+                var stat = (Lidar2DStat)lidar.status;
+                var tp = LessMath.Transform2D(Tuple.Create(CartLocation.latest.x, CartLocation.latest.y, CartLocation.latest.th), Tuple.Create(lidar.x, lidar.y, lidar.th));
                 var frm = stat.lastComputed;
                 // Same staleness limit as in drawSensor.
                 if (frm != null && frm.st_time < G.watch.TimeStampMillis - 1000) frm = null;
