@@ -111,11 +111,11 @@ namespace DetourLite
 
             // Registered after the plugin entry points have run, so their failures never reach
             // this handler.
-            AppDomain.CurrentDomain.UnhandledException += (sender, w) =>
+            AppDomain.CurrentDomain.UnhandledException += (sender, e) =>
             {
                 lock (CartLocation.sync)
                 {
-                    Console.WriteLine(((Exception) w.ExceptionObject).FormatEx());
+                    Console.WriteLine(((Exception) e.ExceptionObject).FormatEx());
                     Console.ReadKey();
                 }
             };
