@@ -220,10 +220,10 @@ namespace DetourCore.CartDefinition.InternalTypes
         private static LidarPoint3D FromXyz(float x, float y, float z, float intensity, float progression)
         {
             // Example: (3, 4, 0) gives d 5, azimuth about 53.13 degrees and altitude 0.
-            double planar = Math.Sqrt((double) (x * x + y * y));
-            double d = Math.Sqrt((double) (x * x + y * y + z * z));
-            float az = NormalizeAzimuth((float) (Math.Atan2((double) y, (double) x) * 180.0 / Math.PI));
-            float alt = (float) (Math.Atan2((double) z, planar) * 180.0 / Math.PI);
+            double planar = Math.Sqrt(x * x + y * y);
+            double d = Math.Sqrt(x * x + y * y + z * z);
+            float az = NormalizeAzimuth((float) (Math.Atan2(y, x) * 180.0 / Math.PI));
+            float alt = (float) (Math.Atan2(z, planar) * 180.0 / Math.PI);
             return new LidarPoint3D()
             {
                 d = (float) d,
