@@ -842,7 +842,7 @@ namespace DetourLite
                         arr = vv.trace.ToArray();
                     foreach (var pv in arr)
                     {
-                        System.Drawing.Bitmap pvBmp = pv.Item1.bmp;
+                        System.Drawing.Bitmap pvBmp = pv.Item1.bmp as Bitmap;
                         float px = (pv.Item1.x - centerX) * scale;
                         float py = -(pv.Item1.y - centerY) * scale;
                         py += paintH / 2;
@@ -888,7 +888,7 @@ namespace DetourLite
                 // from the dark-red trace tiles.
                 if (vv.reference != null)
                 {
-                    Bitmap vBmp = vv.reference.bmp;
+                    Bitmap vBmp = vv.reference.bmp as Bitmap;
                     float px = (vv.reference.x - centerX) * scale;
                     float py = -(vv.reference.y - centerY) * scale;
                     py += paintH / 2;
@@ -1638,7 +1638,7 @@ namespace DetourLite
                         tx += paintW / 2;
                         // Each tile is converted from its GDI bitmap on every call.
                         var pb = CycleGUI.SoftwareBitmap.FromGdiBitmap(pt.bmp);
-                        sb.DrawBitmapTransformed(pb, tx, ty, source.settings.viewField * scale, source.settings.viewField * scale, -pt.th, 1.0f);
+                        sb.DrawBitmapTransformed(pb, tx, ty, (float)(source.settings.viewField * scale), (float)(source.settings.viewField * scale), -pt.th, 1.0f);
                     }
                 }
             }
@@ -1653,7 +1653,7 @@ namespace DetourLite
                     lock (vv.trace) arr = vv.trace.ToArray();
                     foreach (var pv in arr)
                     {
-                        var bmp = pv.Item1.bmp;
+                        var bmp = pv.Item1.bmp as System.Drawing.Bitmap;
                         float px = (pv.Item1.x - centerX) * scale;
                         float py = -(pv.Item1.y - centerY) * scale;
                         py += paintH / 2;
@@ -1661,7 +1661,7 @@ namespace DetourLite
                         var b = CycleGUI.SoftwareBitmap.FromGdiBitmap(bmp);
                         // The last argument is opacity: trace tiles are drawn at 0.5 and the
                         // reference tile at 1.0.
-                        sb.DrawBitmapTransformed(b, px, py, vo.viewField * scale, vo.viewField * scale, -pv.Item1.th, 0.5f);
+                        sb.DrawBitmapTransformed(b, px, py, (float)(vo.viewField * scale), (float)(vo.viewField * scale), -pv.Item1.th, 0.5f);
                         int half = (int)(vo.viewField * scale / 2.0f);
                         sb.DrawRect((int)(px - half), (int)(py - half), (int)(vo.viewField * scale), (int)(vo.viewField * scale), Colors.Rgba(139, 0, 0, 255), false);
                         if (pv.Item1.BestComputed.Item3 > -10)
@@ -1677,13 +1677,13 @@ namespace DetourLite
                 }
                 if (vv.reference != null)
                 {
-                    var vBmp = vv.reference.bmp;
+                    var vBmp = vv.reference.bmp as System.Drawing.Bitmap;
                     float px = (vv.reference.x - centerX) * scale;
                     float py = -(vv.reference.y - centerY) * scale;
                     py += paintH / 2;
                     px += paintW / 2;
                     var rb = CycleGUI.SoftwareBitmap.FromGdiBitmap(vBmp);
-                    sb.DrawBitmapTransformed(rb, px, py, vo.viewField * scale, vo.viewField * scale, -vv.reference.th, 1.0f);
+                    sb.DrawBitmapTransformed(rb, px, py, (float)(vo.viewField * scale), (float)(vo.viewField * scale), -vv.reference.th, 1.0f);
                     int half = (int)(vo.viewField * scale / 2.0f);
                     sb.DrawRect((int)(px - half), (int)(py - half), (int)(vo.viewField * scale), (int)(vo.viewField * scale), Colors.Rgba(0, 255, 0, 255), false);
                 }
