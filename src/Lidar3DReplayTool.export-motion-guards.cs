@@ -882,7 +882,7 @@ internal static partial class Lidar3DReplayTool
     private static QT_Transform StabilizeGroundVehicleStep(QT_Transform step)
     {
         step.computeMat();
-        float planarYaw = LessMath.EulerFromQ(step.Q).Z;
+        float planarYaw = (float)LessMath.EulerFromQ(step.Q).Z;
         return QT_Transform.Create(Quaternion.CreateFromAxisAngle(Vector3.UnitZ, planarYaw), step.T);
     }
 }
