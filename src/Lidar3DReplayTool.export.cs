@@ -43,27 +43,27 @@ internal static partial class Lidar3DReplayTool
         if (previous == null || current == null || previous.Length < 30 || current.Length < 30)
         {
             usedFallback = true;
-            var step0 = predicted.T.Length() >= 25f && !IsExportImplausible(predicted, options)
+            var fallbackStep = predicted.T.Length() >= 25f && !IsExportImplausible(predicted, options)
                 ? StabilizeGroundVehicleStep(predicted)
                 : DetourCore.Algorithms.QT_Transform.Zero;
-            step0.computeMat();
+            fallbackStep.computeMat();
             reason = predicted.T.Length() >= 25f && !IsExportImplausible(predicted, options)
                 ? $"too few points prev={previous?.Length ?? 0} cur={current?.Length ?? 0}; using predicted step"
                 : $"too few points prev={previous?.Length ?? 0} cur={current?.Length ?? 0}; using zero fallback";
-            diagnostics = BuildExportStepDiagnostics(step0, 0f, default(Lidar3DOdometry.ICP3DResult), reason);
-            return step0;
+            diagnostics = BuildExportStepDiagnostics(fallbackStep, 0f, default(Lidar3DOdometry.ICP3DResult), reason);
+            return fallbackStep;
         }
 
         if (IsLikelyDuplicateScan(previous, current))
         {
             usedFallback = true;
-            var usedPrediction = TryBuildDuplicateScanFallback(predicted, options, out var step0);
-            step0.computeMat();
+            var usedPrediction = TryBuildDuplicateScanFallback(predicted, options, out var fallbackStep);
+            fallbackStep.computeMat();
             reason = usedPrediction
                 ? $"duplicate scan evidence prev={previous.Length} cur={current.Length}; using predicted step"
                 : $"duplicate scan evidence prev={previous.Length} cur={current.Length}; using zero fallback";
-            diagnostics = BuildExportStepDiagnostics(step0, 1f, default(Lidar3DOdometry.ICP3DResult), reason);
-            return step0;
+            diagnostics = BuildExportStepDiagnostics(fallbackStep, 1f, default(Lidar3DOdometry.ICP3DResult), reason);
+            return fallbackStep;
         }
 
         // Decided from point counts alone, before any registration time is spent.
@@ -420,8 +420,8 @@ internal static partial class Lidar3DReplayTool
         var bestScore = scanScore;
         var bestEvidence = scanEvidence;
         var bestPoseLocal = scanPoseLocal;
-        var bestAddedDeg = 0f;
-        var bestCorrGain = 0f;
+        var bestLocalScoreGain = 0f;
+        var bestLocalRmseGain = 0f;
         var bestAbs = stepAbs;
         var bestChanged = false;
 
@@ -478,10 +478,9 @@ internal static partial class Lidar3DReplayTool
                 bestScore = Math.Max(localScan.score, candidateLocal.score);
                 bestEvidence = localScan;
                 bestPoseLocal = candidateLocal;
-                // Holds the local score gain, not an angle. It is logged as the first value of
-                // "gain=".
-                bestAddedDeg = localScoreGain;
-                bestCorrGain = localRmseGain;
+                // Logged as the first value of "gain=".
+                bestLocalScoreGain = localScoreGain;
+                bestLocalRmseGain = localRmseGain;
                 bestAbs = candidateYawAbs;
                 bestChanged = true;
             }
@@ -493,7 +492,7 @@ internal static partial class Lidar3DReplayTool
         adjusted = best;
         adjustedScore = bestScore;
         adjustedEvidence = bestEvidence;
-        reason = $"turn-localmap yaw refined yaw={stepYaw:0.000}->{NormalizeDegrees(YawDegrees(best)):0.000}deg rawRun={rawYawContinuationRun} rawTrend={rawYawTrendDeg:0.000} xy={scanXy:0.0} scanScore={scanScore:0.000} lmPts={recentLocalmap.Length} lmScore={scanPoseLocal.score:0.000}->{bestPoseLocal.score:0.000} lmRmse={scanPoseLocal.rmse:0.0}->{bestPoseLocal.rmse:0.0} gain={bestAddedDeg:0.000}/{bestCorrGain:0.0}";
+        reason = $"turn-localmap yaw refined yaw={stepYaw:0.000}->{NormalizeDegrees(YawDegrees(best)):0.000}deg rawRun={rawYawContinuationRun} rawTrend={rawYawTrendDeg:0.000} xy={scanXy:0.0} scanScore={scanScore:0.000} lmPts={recentLocalmap.Length} lmScore={scanPoseLocal.score:0.000}->{bestPoseLocal.score:0.000} lmRmse={scanPoseLocal.rmse:0.0}->{bestPoseLocal.rmse:0.0} gain={bestLocalScoreGain:0.000}/{bestLocalRmseGain:0.0}";
         return true;
     }
     /// <summary>
