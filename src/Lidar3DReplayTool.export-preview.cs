@@ -109,12 +109,12 @@ namespace DetourLite
                 // Deskew only when the raw step turns more than 0.15°.
                 if (options.Deskew && !rejected && Math.Abs(NormalizeDegrees(YawDegrees(step))) > 0.15)
                 {
-                    var bestStep = step;
-                    var bestFiltered = filtered;
-                    var bestFallback = fallback;
-                    var bestScoreReason = scoreReason;
-                    var bestDiag = scanRegDiag;
-                    var bestFastMs = fastMs;
+                    var rawStep = step;
+                    var rawFiltered = filtered;
+                    var rawFallback = fallback;
+                    var rawScoreReason = scoreReason;
+                    var rawDiag = scanRegDiag;
+                    var rawFastMs = fastMs;
                     // At most two refinement passes. Each one registers the deskewed cloud using
                     // the previous estimate as its prediction.
                     for (var refEstimateIteration = 0; refEstimateIteration < 2; refEstimateIteration++)
@@ -147,18 +147,18 @@ namespace DetourLite
                     // example, a raw 1.00° that becomes 0.90° is reverted, while 0.97° is kept.
                     // The revert sets rejected to false because this block only runs when the raw
                     // step was not rejected.
-                    if (Math.Abs(NormalizeDegrees(YawDegrees(step))) < Math.Abs(NormalizeDegrees(YawDegrees(bestStep))) - 0.05)
+                    if (Math.Abs(NormalizeDegrees(YawDegrees(step))) < Math.Abs(NormalizeDegrees(YawDegrees(rawStep))) - 0.05)
                     {
                         result.DeskewShrinkReverts++;
-                        filtered = bestFiltered;
-                        step = bestStep;
-                        fallback = bestFallback;
+                        filtered = rawFiltered;
+                        step = rawStep;
+                        fallback = rawFallback;
                         rejected = false;
-                        fastMs = bestFastMs;
-                        scanRegDiag = bestDiag;
-                        scoreReason = string.IsNullOrWhiteSpace(bestScoreReason)
+                        fastMs = rawFastMs;
+                        scanRegDiag = rawDiag;
+                        scoreReason = string.IsNullOrWhiteSpace(rawScoreReason)
                             ? "deskew shrank rotation; reverted to raw registration"
-                            : bestScoreReason + "; deskew shrank rotation; reverted to raw registration";
+                            : rawScoreReason + "; deskew shrank rotation; reverted to raw registration";
                     }
                 }
 
