@@ -162,7 +162,7 @@ internal static partial class Lidar3DReplayTool
             float[] scales = new float[4] { 0.5f, 0.25f, 0f, 0.75f };
             foreach (float scale in scales)
             {
-                double seedYaw = yaw * (double)scale;
+                double seedYaw = yaw * scale;
                 if (Math.Abs(seedYaw) >= absYaw - 0.025)
                 {
                     continue;
@@ -301,13 +301,13 @@ internal static partial class Lidar3DReplayTool
         // Point types are reused only when they line up one-to-one with the scan. Otherwise every
         // point gets type 1.
         int[] scanTypes = ((types != null && types.Length == scan.Length) ? types : Enumerable.ToArray(Enumerable.Repeat(1, scan.Length)));
-        BenchmarkPointQueryer benchmarkPointQueryer = new BenchmarkPointQueryer(localmap, Math.Max(pointBudget, 3200), 420f, false, false);
+        BenchmarkPointQueryer localmapQueryer = new BenchmarkPointQueryer(localmap, Math.Max(pointBudget, 3200), 420f, false, false);
         QT_Transform cappedPose = QT_Transform.Create(Quaternion.CreateFromAxisAngle(Vector3.UnitZ, (float)(cappedYaw * Math.PI / 180.0)), step.T);
         cappedPose.computeMat();
         // Half the scan is used, clamped to the range 260 to 1000. For example, 1400 points give
         // 700, and 3000 give 1000.
         int maxPoints = Math.Min(1000, Math.Max(260, scan.Length / 2));
-        if (!DetourDance.Lidar3DSLAM.Lidar3DOdometry.TryEvaluateScanRegPoseScore(benchmarkPointQueryer, scan, scanTypes, step, maxPoints, out var originalEval) || !DetourDance.Lidar3DSLAM.Lidar3DOdometry.TryEvaluateScanRegPoseScore(benchmarkPointQueryer, scan, scanTypes, cappedPose, maxPoints, out var cappedEval))
+        if (!DetourDance.Lidar3DSLAM.Lidar3DOdometry.TryEvaluateScanRegPoseScore(localmapQueryer, scan, scanTypes, step, maxPoints, out var originalEval) || !DetourDance.Lidar3DSLAM.Lidar3DOdometry.TryEvaluateScanRegPoseScore(localmapQueryer, scan, scanTypes, cappedPose, maxPoints, out var cappedEval))
         {
             return false;
         }
