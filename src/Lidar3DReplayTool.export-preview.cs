@@ -97,7 +97,7 @@ namespace DetourLite
             for (var i = 1; i < targetFrames; i++)
             {
                 var file = allFiles[i];
-                var (points, intensities) = LoadPreviewWithProgression(file, loadTimes, preprocessTimes);
+                var (points, progression) = LoadPreviewWithProgression(file, loadTimes, preprocessTimes);
                 var filtered = points;
                 var frameStopwatch = Stopwatch.StartNew();
                 // The submap is passed as a delegate and is not built here.
@@ -122,7 +122,7 @@ namespace DetourLite
                         // Always deskew the raw points with the latest step estimate, so the
                         // correction is recomputed each pass rather than stacked on an already
                         // deskewed cloud.
-                        var deskewed = DeskewPoints(points, intensities, step, options.DeskewReverse);
+                        var deskewed = DeskewPoints(points, progression, step, options.DeskewReverse);
                         var refined = RegisterExportStep(previousFiltered, deskewed, step, options,
                             RecentSubmap,
                             out var refinedFallback, out var refinedRejected, out var refinedFastMs, out var refinedScoreReason, out var refinedDiag,
